@@ -832,12 +832,12 @@ public sealed partial class AppModel
         var now = Clock();
         if (FolderOrder.Between(offset <= 0 ? null : all[offset - 1].SortKey,
                 offset >= all.Count ? null : all[offset].SortKey, now) is { } key)
-            Store.WriteFolder(uid, now, rank: key);
+            Store.WriteFolder(uid, now, sortKey: key);
         else
         {
             all.Insert(offset, item);
             var keys = FolderOrder.Renumbered(all.Count, now);
-            for (var i = 0; i < all.Count; i++) Store.WriteFolder(all[i].Uid, now, rank: keys[i]);
+            for (var i = 0; i < all.Count; i++) Store.WriteFolder(all[i].Uid, now, sortKey: keys[i]);
         }
         ReloadList();
         SyncSoon();

@@ -7,20 +7,8 @@ namespace AIWritingPal;
 /// folder/words/lang. created_at and updated_at are ISO-8601 strings in JSON; deleted_at is a
 /// Unix-seconds double.
 /// </summary>
-public sealed class DocRow
+public sealed partial class DocRow
 {
-    /// <summary>
-    /// Folder is null when the column holds NULL or an empty string.
-    /// </summary>
-    public string Uid = "", Title = "", Excerpt = "";
-    public bool Pinned, Archived;
-    public string? Lang, Folder;
-    public int Words;
-    public double CreatedAt, UpdatedAt;
-    public double? DeletedAt;
-    public long PinKey;
-    public long FolderKey;
-
     /// <summary>
     /// Times go out as ISO strings except deleted_at, which stays a Unix-seconds number or null.
     /// </summary>
@@ -43,27 +31,10 @@ public sealed class DocRow
     public static string Stamp(double seconds) =>
         DateTimeOffset.FromUnixTimeMilliseconds((long)Math.Round(seconds * 1000))
             .UtcDateTime.ToString("yyyy'-'MM'-'dd'T'HH':'mm':'ss.fff'Z'");
-
-    /// <summary>
-    /// Fallback order is title, then excerpt, then "Untitled", so the result is never empty.
-    /// </summary>
-    public string FirstSentence => Title.Length > 0 ? Title
-        : Excerpt.Length > 0 ? Excerpt : "Untitled";
 }
 
 /// <summary>One folder: a name and a position among its siblings, as kept in the `folders` table.</summary>
-public sealed class FolderRow
+public sealed partial class FolderRow
 {
-    public string Uid = "", Name = "";
-    public long SortKey;
-
     public JsonObject ToJson() => new JsonObject { ["uid"] = Uid, ["name"] = Name, ["sort_key"] = SortKey };
-}
-
-/// <summary>A hit in search results: the row plus a match highlight.</summary>
-public sealed class SearchHit
-{
-    public DocRow Row;
-    public string Snippet;
-    public SearchHit(DocRow row, string snippet) { Row = row; Snippet = snippet; }
 }

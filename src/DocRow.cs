@@ -3,13 +3,13 @@ using System.Globalization;
 namespace AIWritingPal;
 
 /// <summary>One document row as the index shows it.</summary>
-public sealed class DocRow
+public sealed partial class DocRow
 {
     public string Uid { get; init; } = "";
     public string Title { get; set; } = "";
     public string Excerpt { get; set; } = "";
     public int Words { get; set; }
-    public string Lang { get; set; }
+    public string? Lang { get; set; }
     public bool Pinned { get; set; }
     public double CreatedAt { get; set; }
     public double UpdatedAt { get; set; }
@@ -19,7 +19,7 @@ public sealed class DocRow
     public long PinKey { get; set; }
     public bool Archived { get; set; }
     /// <summary>The folder this doc sits in.</summary>
-    public string Folder { get; set; }
+    public string? Folder { get; set; }
     /// <summary>The doc's slot among its folder's own docs.</summary>
     public long FolderKey { get; set; }
 

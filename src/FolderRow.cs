@@ -1,7 +1,7 @@
 namespace AIWritingPal;
 
 /// <summary>A folder this device knows about.</summary>
-public sealed class FolderRow
+public sealed partial class FolderRow
 {
     public string Uid { get; init; } = "";
     public string Name { get; set; } = "";

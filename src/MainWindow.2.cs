@@ -62,7 +62,7 @@ public sealed partial class MainWindow
             var pinnedLabel = GroupLabel(L10n.T("app.nav.pinned"));
             // Dropping on the Pinned label places the draft at index 0, the top of the pinned
             // list.
-            AcceptDraft(pinnedLabel, (uid, _) => _model.PlacePinned(uid, 0));
+            AcceptDraftDrop(pinnedLabel, (uid, _) => _model.PlacePinned(uid, 0));
             SideList.Children.Add(pinnedLabel);
             foreach (var doc in _model.Pinned)
             {
@@ -87,14 +87,14 @@ public sealed partial class MainWindow
                 var doc = Ui.Text(L10n.T("app.folder.empty"), 12.5, true, false);
                 var slot = new Border { Child = doc, Padding = new Thickness(40, 6, 8, 8),
                     Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Colors.Transparent) };
-                AcceptDraft(slot, (uid, _) => _model.MoveToFolder(uid, folder.Uid));
+                AcceptDraftDrop(slot, (uid, _) => _model.MoveToFolder(uid, folder.Uid));
                 SideList.Children.Add(slot);
             }
         }
         var recent = GroupLabel(L10n.T("app.nav.recent"));
         // The Recent label is made and wired before the count check because it is also shown, with
         // no rows under it, as a drop target when pinned items or folders exist.
-        AcceptDraft(recent, (uid, _) => _model.BackToRecent(uid));
+        AcceptDraftDrop(recent, (uid, _) => _model.BackToRecent(uid));
         if (_model.Recent.Count > 0)
         {
             SideList.Children.Add(recent);
@@ -128,7 +128,7 @@ public sealed partial class MainWindow
         // into null.
         var langs = new List<(string Value, string Label)>
             { ("", L10n.T("mac.lang.system", "language", L10n.Name(L10n.System))) };
-        langs.AddRange(L10n.All.Select(l => (l.Code, l.Name)));
+        langs.AddRange(L10n.All.Select(l => (l.code, l.name)));
         // A null choice is shown as the empty entry so the system option is selected.
         stack.Children.Add(Choice(L10n.T("app.account.language"), L10n.Choice ?? "", langs.ToArray(),
             v => ChangeLanguage(v), L10n.T("win.lang.hint")));
@@ -233,7 +233,7 @@ public sealed partial class MainWindow
         }
         else
         {
-            stack.Children.Add(Card(L10n.T("mac.sync.local"), null));
+            stack.Children.Add(Card(L10n.T("mac.sync.local"), null, null));
         }
         // Usage is read each time the page builds, so the size tracks the rebuild, not live
         // writes.

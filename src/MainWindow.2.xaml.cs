@@ -96,7 +96,7 @@ public sealed partial class MainWindow : Window
     private Button DocRowButton(DocRow doc, SideGroup group)
     {
         AppModel m = _model;
-        bool current = m.Route == AppModel.Page.Editor && doc.Uid == m.CurrentUid;
+        bool current = m.Route == Route.Doc && doc.Uid == m.CurrentUid;
         string title;
         bool hint;
         // Title precedence: the open document's live title, then the saved title, then the first
@@ -152,10 +152,8 @@ public sealed partial class MainWindow : Window
 
         row.ContextFlyout = DocMenu(doc, group);
 
-        DragOut(row, doc.Uid, group);
-        // Recent rows accept drops but draw no edge line.
-        bool listLeaf = group is not SideGroup.Recent;
-        AcceptDraft(row, (uid, below) => _model.DropOnRow(uid, doc.Uid, group, below), listLeaf ? row : null);
+        MakeDraftDraggable(row, doc.Uid, group);
+        AcceptDraftDrop(row, (uid, below) => _model.DropOnRow(uid, doc.Uid, group, below));
 
         AutomationProperties.SetName(row, title);
         // The tooltip is cleared.
@@ -198,52 +196,7 @@ public sealed partial class MainWindow : Window
             AutomationProperties.SetName(box, L10n.T("app.folder.name"));
             Grid.SetColumn(box, 2);
 
-            // Enter and Escape both end in LostFocus; the flag decides one outcome
-            bool done = false;
-            // Enter commits the typed text and Escape passes null to cancel. Once either has run,
-            // later keys are swallowed so the rename finishes only once.
-            box.KeyDown += (_, e) =>
-            {
-                if (e.Key is Windows.System.VirtualKey.Enter or Windows.System.VirtualKey.Escape)
-                {
-                    if (done)
-                    {
-                        e.Handled = true;
-                        return;
-                    }
-
-                    done = true;
-                    e.Handled = true;
-                    if (e.Key == Windows.System.VirtualKey.Enter)
-                    {
-                        _model.FinishRenameFolder(folder.Uid, box.Text);
-                    }
-                    else
-                    {
-                        _model.FinishRenameFolder(folder.Uid, null);
-                    }
-                }
-            };
-            // Losing focus commits the current text, unless Enter or Escape already finished the
-            // rename. This keeps the model from getting a second result.
-            box.LostFocus += (_, _) =>
-            {
-                if (done)
-                {
-                    return;
-                }
-
-                done = true;
-                _model.FinishRenameFolder(folder.Uid, box.Text);
-            };
-
-            // Focus is deferred to Loaded because the box is not in the visual tree yet when this
-            // runs.
-            box.Loaded += (_, _) =>
-            {
-                box.Focus(FocusState.Programmatic);
-                box.SelectAll();
-            };
+            BeginFolderRename(folder.Uid, box);
             content.Children.Add(box);
             Border editing = new() { Child = content };
             editing.Height = 34;
@@ -261,68 +214,32 @@ public sealed partial class MainWindow : Window
         content.Children.Add(name);
         content.Children.Add(count);
 
-        Button row = RowButton(content, false, folder.Toggle);
+        Button row = RowButton(content, false, () => _model.ToggleFolder(folder.Uid));
         AutomationProperties.SetName(row, folder.DisplayName);
         AutomationProperties.SetItemStatus(row, L10n.T(open ? "mac.folder.open" : "mac.folder.closed"));
 
         MenuFlyout flyout = new();
-        flyout.Items.Add(Ui.Item(L10n.T("app.folder.rename"), folder.Rename, "\uE8AC"));
+        flyout.Items.Add(Ui.Item(L10n.T("app.folder.rename"), () => { _model.RenamingFolder = folder.Uid; _model.Notify(); }, "\uE8AC"));
         flyout.Items.Add(new MenuFlyoutSeparator());
-        flyout.Items.Add(Ui.Item(L10n.T("app.folder.delete"), folder.Delete, "\uE74D"));
+        flyout.Items.Add(Ui.Item(L10n.T("app.folder.delete"), () => _model.DeleteFolder(folder.Uid), "\uE74D"));
         row.ContextFlyout = flyout;
 
         // Double-tap opens the inline editor
         row.DoubleTapped += (_, e) =>
         {
             e.Handled = true;
-            _model.BeginRenameFolder(folder.Uid);
+            _model.RenamingFolder = folder.Uid;
+            _model.Notify();
         };
-        // A folder drag carries only the uid. Rows and the pin zone can take it through
-        // AcceptDraft, but folder rows won't act on it.
+        // A folder drag carries its uid; folder rows place it before or after themselves.
         row.CanDrag = true;
         row.DragStarting += (_, e) =>
         {
-            e.Data.SetData(LibBridge.DatUid, folder.Uid);
+            e.Data.SetData(FolderFormat, folder.Uid);
             e.Data.RequestedOperation = DataPackageOperation.Move;
         };
 
-        row.AllowDrop = true;
-        row.DragOver += (_, e) =>
-        {
-            // Accepts when the model allows a drag with no data view, or when the payload is a
-            // document.
-            if (_model.CanAccept(null) || e.DataView.Contains(LibBridge.DatDoc))
-            {
-                e.AcceptedOperation = DataPackageOperation.Move;
-                row.BorderBrush = Ui.Theme("TextFillColorPrimaryBrush");
-                row.BorderThickness = new(0, 0, 0, 2);
-            }
-        };
-        row.DragLeave += (_, _) => row.BorderThickness = new(0);
-        row.Drop += async (_, e) =>
-        {
-            row.BorderThickness = new(0);
-            // Only a document payload is acted on here. A folder dragged onto a folder row does
-            // nothing on drop.
-            if (e.DataView.Contains(LibBridge.DatDoc))
-            {
-                string? v = null;
-                try
-                {
-                    v = await e.DataView.GetDataAsync(LibBridge.DatDoc) as string;
-                }
-                catch (Exception)
-                {
-                    v = null;
-                }
-
-                if (v is not null && v.Length > 0)
-                {
-                    _model.MoveToFolder(v, folder.Uid, true);
-                    e.AcceptedOperation = DataPackageOperation.Move;
-                }
-            }
-        };
+        AcceptFolderDrop(row, folder);
         return row;
     }
 
@@ -331,68 +248,6 @@ public sealed partial class MainWindow : Window
         row.BorderBrush = Ui.Theme("TextFillColorPrimaryBrush");
         // Null clears the line. Otherwise a 2px top or bottom border marks the edge.
         row.BorderThickness = below is null ? new(0) : below.Value ? new(0, 0, 0, 2) : new(0, 2, 0, 0);
-    }
-
-    /// Makes an element a drop target for dragged rows; with lineOn, a line marks the nearer edge.
-    private void AcceptDraft(FrameworkElement el, Action<string, bool> dropped, Control? lineOn = null)
-    {
-        el.AllowDrop = true;
-        el.DragOver += (_, e) =>
-        {
-            // The data view is passed on only when it carries a uid. Otherwise CanAccept gets
-            // null.
-            if (_model.CanAccept(e.DataView.Contains(LibBridge.DatUid) ? e.DataView : null))
-            {
-                e.AcceptedOperation = DataPackageOperation.Move;
-                // The row's midpoint picks the edge. With a 34px row, a pointer at Y=20 is past
-                // 17, so the line goes below.
-                bool below = e.GetPosition(el).Y > el.ActualHeight / 2;
-                if (lineOn != null)
-                {
-                    Line(lineOn, below);
-                }
-            }
-        };
-        el.DragLeave += (_, _) =>
-        {
-            if (lineOn != null)
-            {
-                lineOn.BorderThickness = new(0);
-            }
-        };
-        el.Drop += async (_, e) =>
-        {
-            if (lineOn != null)
-            {
-                lineOn.BorderThickness = new(0);
-            }
-
-            if (e.DataView.Contains(LibBridge.DatUid))
-            {
-                string? v = null;
-                // Reading drag data can throw. Any failure counts as no payload, so a bad drop is
-                // ignored.
-                try
-                {
-                    v = await e.DataView.GetDataAsync(LibBridge.DatUid) as string;
-                }
-                catch (Exception)
-                {
-                    v = null;
-                }
-
-                // An unreadable payload or an empty uid ends the drop with no call and no accepted
-                // operation.
-                if (v is not null && v.Length > 0)
-                {
-                    // The edge is recomputed from the drop point rather than reused from DragOver,
-                    // so it matches where the pointer was released.
-                    bool below = e.GetPosition(el).Y > el.ActualHeight / 2;
-                    dropped(v, below);
-                    e.AcceptedOperation = DataPackageOperation.Move;
-                }
-            }
-        };
     }
 
     /// Inserts the pin drop zone into the side list, unless it is already shown or something is pinned.
@@ -424,7 +279,7 @@ public sealed partial class MainWindow : Window
         };
         content.VerticalAlignment = VerticalAlignment.Center;
         // Every drop on the zone places the item first. The edge flag is ignored.
-        AcceptDraft(drop, (uid, _) => _model.PlacePinned(uid, 0));
+        AcceptDraftDrop(drop, (uid, _) => _model.PlacePinned(uid, 0));
         // These handlers run after the ones AcceptDraft adds. They change only the border colour,
         // not whether the drop is accepted.
         drop.DragOver += (_, _) => drop.BorderBrush = Ui.Theme("TextFillColorPrimaryBrush");
@@ -442,32 +297,6 @@ public sealed partial class MainWindow : Window
 
         SideList.Children.Remove(_pinDrop);
         _pinDrop = null;
-    }
-
-    /// Makes a row draggable, carrying its uid.
-    private void DragOut(UIElement row, string uid, SideGroup? group = null)
-    {
-        row.CanDrag = true;
-        row.DragStarting += (_, e) =>
-        {
-            e.Data.SetData(LibBridge.DatUid, uid);
-            // Rows in the Folder group carry only the uid, not the document key. Folder rows act
-            // only on the document key, so these drags never move into a folder.
-            if (group is not SideGroup.Folder)
-            {
-                e.Data.SetData(LibBridge.DatDoc, uid);
-            }
-
-            e.Data.RequestedOperation = DataPackageOperation.Move;
-        };
-
-        // Runs whether or not the drop succeeded, so the pin zone is removed and drag state is
-        // always reset.
-        row.DropCompleted += (_, _) =>
-        {
-            HidePinDrop();
-            _model.EndDrag();
-        };
     }
 
     private List<MenuFlyoutItemBase> FolderItems(string uid)

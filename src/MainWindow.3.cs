@@ -498,12 +498,12 @@ public sealed partial class MainWindow : Window, IComponentConnector
             // Commands marked as hints, or with no keys, get no accelerator.
             if (!cmd.Hint && !String.IsNullOrEmpty(cmd.Keys))
             {
-                Accelerator(cmd.Keys, cmd.Id);
+                AddAccel(cmd.Keys, cmd.Id);
             }
         }
 
         // A second key for focus mode
-        Accelerator("ctrl+.", "view.focus");
+        AddAccel("ctrl+.", "view.focus");
 
         // Hidden placement keeps the accelerator key hints from appearing as tooltips on every
         // control.

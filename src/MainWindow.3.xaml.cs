@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.Windows.AppLifecycle;
 using Microsoft.Web.WebView2.Core;
-using AIWritingPal.Platform;
 using VK = global::Windows.System.VirtualKey;
 
 namespace AIWritingPal;
@@ -25,12 +24,12 @@ public sealed partial class MainWindow : Window
         // Every other action is offered only for live documents.
         if (d.DeletedAt == null)
         {
-            m.Items.Add(Ui.Item(L10n.T("win.open"), () => _model.Open(d.Uid), icon: "\uE8E5"));
+            m.Items.Add(Ui.Item(L10n.T("win.open"), () => _model.Open(d.Uid), glyph: "\uE8E5"));
             m.Items.Add(Ui.Item(L10n.T(d.Pinned ? "mac.menu.unpin" : "mac.menu.pin"), () => _model.TogglePin(d.Uid),
-                icon: d.Pinned ? "\uE77A" : "\uE718"));
+                glyph: d.Pinned ? "\uE77A" : "\uE718"));
             // The reorder entries appear only in the pinned sidebar group and only when there is
             // something to reorder. A single pin gets no move items.
-            if (group == SideGroup.Pinned && _model.Pinned.Count > 1)
+            if (group is SideGroup.Pinned && _model.Pinned.Count > 1)
             {
                 // FindIndex returns -1 when the uid is missing from Pinned. Move up is then
                 // disabled, but move down stays enabled with a target of 1.
@@ -47,15 +46,15 @@ public sealed partial class MainWindow : Window
             }
             m.Items.Add(Ui.Sub(L10n.T("app.folder.move_to"), "\uE8B7", FolderItems(d.Uid)));
             m.Items.Add(Ui.Item(L10n.T(d.Archived ? "library.action.unarchive" : "library.action.archive"),
-                () => _model.ToggleArchive(d.Uid), icon: "\uE7B8"));
+                () => _model.ToggleArchive(d.Uid), glyph: "\uE7B8"));
             m.Items.Add(new MenuFlyoutSeparator());
-            m.Items.Add(Ui.Item(L10n.T("mac.menu.trash"), () => _model.Trash(d.Uid), icon: "\uE74D"));
+            m.Items.Add(Ui.Item(L10n.T("mac.menu.trash"), () => _model.Trash(d.Uid), glyph: "\uE74D"));
         }
         else
         {
-            m.Items.Add(Ui.Item(L10n.T("library.action.restore"), () => _model.Restore(d.Uid), icon: "\uE7A7"));
+            m.Items.Add(Ui.Item(L10n.T("library.action.restore"), () => _model.Restore(d.Uid), glyph: "\uE7A7"));
             m.Items.Add(Ui.Item(L10n.T("library.action.delete_forever"), () => _model.DeleteForever(d.Uid),
-                icon: "\uE74D"));
+                glyph: "\uE74D"));
         }
         return m;
     }
@@ -101,7 +100,7 @@ public sealed partial class MainWindow : Window
         Timing.Log($"os {Environment.OSVersion.Version} mica={_mica} locale={L10n.Locale}");
 
         _model.Confirm = Confirm;
-        _model.SaveFile = SaveFile;
+        _model.SaveFile = SaveFileAsync;
         _model.SetFullScreen = SetFullScreen;
         // Outer bounds are in physical pixels, so dividing by the rasterization scale gives view
         // pixels. A 2880 px display at scale 1.5 reports 1920.
@@ -265,7 +264,7 @@ public sealed partial class MainWindow : Window
         {
             // The title menu opens only on the editor route. On other pages the click does
             // nothing.
-            if (_model.Route != Route.Editor) return;
+            if (_model.Route != Route.Doc) return;
             var m = new MenuFlyout();
             Ui.Fill(m.Items, CommandTable.Surfaces.Title, _model);
             m.ShowAt(_titleButton, new FlyoutShowOptions { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft });

@@ -22,13 +22,6 @@ namespace AIWritingPal
 {
     public sealed partial class MainWindow : Window
     {
-        [ComImport, Guid("3A3DCD6C-3EAB-43DC-BCDE-45671CE800C8"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-        private interface IDataTransferManagerInterop
-        {
-            IntPtr GetForWindow([In] IntPtr appWindow, [In] ref Guid riid);
-            void ShowShareUIForWindow(IntPtr appWindow);
-        }
-
         /// <summary>
         /// Any failure to show the dialog, such as another dialog already being open, counts as a
         /// refusal, so the delete does not go ahead.
@@ -59,6 +52,16 @@ namespace AIWritingPal
         /// Drops onto a folder row: a dragged folder is placed before/after it, a dragged draft moves into it.
         private void AcceptFolderDrop(Control row, FolderRow folder)
         {
+            row.AllowDrop = true;
+            // A folder shows where it would land; a draft shades the row it would move into.
+            row.DragOver += delegate (object _, DragEventArgs e)
+            {
+                if (e.DataView.Contains(FolderFormat)) Line(row, e.GetPosition(row).Y >= row.ActualHeight / 2);
+                else if (e.DataView.Contains(DraftFormat)) row.Background = Ui.Theme("SubtleFillColorSecondaryBrush");
+                else return;
+                e.AcceptedOperation = e.DataView.RequestedOperation;
+            };
+            row.DragLeave += delegate { Line(row, null); row.ClearValue(Control.BackgroundProperty); };
             row.Drop += async delegate (object _, DragEventArgs e)
             {
                 // The side is read before the awaits below, while the event's pointer position is
@@ -107,6 +110,7 @@ namespace AIWritingPal
             // Only a Control can show the insert line; other elements still accept the drop but
             // give no line feedback.
             Control? lineOn = el as Control;
+            el.AllowDrop = true;
             el.DragOver += delegate (object _, DragEventArgs d)
             {
                 if (!d.DataView.Contains(MainWindow.DraftFormat))

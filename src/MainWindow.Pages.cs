@@ -91,7 +91,7 @@ public sealed partial class MainWindow
                 string.Join(",", m.Folders.Select(f => f.Uid + f.Name)) + "|" +
                 string.Join(",", m.Docs.Select(d => d.Uid + d.Title.Length + d.Pinned + d.Archived + d.Folder + d.FolderKey + (d.DeletedAt == null) + d.UpdatedAt)),
             Route.Templates => $"t|{m.Account == null}|{string.Join(",", m.LockedStarters ?? new HashSet<string>())}",
-            _ => $"s|{Updater.Ready}|{m.Prefs}|{m.KeepRunning}|{m.Account?.Email}|{m.SigningIn}|{m.LastSync}|{m.PendingDrafts}|{m.SyncingNow}|{_devices.Count}",
+            _ => $"s|{Updater.Ready}|{m.Prefs}|{m.KeepRunning}|{m.Account?.Email}|{m.SigningIn}|{m.LastSync}|{m.PendingDrafts}|{m.SyncingNow}|{_devices?.Count}",
         };
         if (key == _pageKey) return;
         // While a text box has focus only the list is refilled, so the box being typed into lives on.
@@ -187,7 +187,7 @@ public sealed partial class MainWindow
     {
         if (_draftsList == null) return;
         var m = _model;
-        var q = _draftsQuery.Trim();
+        var q = (_draftsQuery ?? "").Trim();
         var shown = m.DraftsFilter switch
         {
             DraftsFilter.Trash => m.Docs.Where(d => d.DeletedAt != null),
@@ -201,13 +201,13 @@ public sealed partial class MainWindow
         // the same narrowing without changing the result.
         if (only != null && m.DraftsFilter != DraftsFilter.Trash)
         {
-            shown = shown.Where(d => d.FolderKey == only);
+            shown = shown.Where(d => d.Folder == only);
         }
         if (q.Length > 0 && m.DraftsFilter != DraftsFilter.Trash)
         {
             // Search returns at most 200 matches, so a query matching more drafts than that shows
             // only those 200.
-            var hits = m.Store.Search(q, 200).Select(s => s.Uid).ToHashSet();
+            var hits = m.Store.Search(q, 200).Select(s => s.Row.Uid).ToHashSet();
             shown = shown.Where(d => hits.Contains(d.Uid));
         }
         var rows = shown.ToList();
@@ -244,7 +244,7 @@ public sealed partial class MainWindow
             // Trashed drafts show when they were deleted; others show their last update.
             col.Children.Add(Ui.Text($"{L10n.When(d.DeletedAt ?? d.UpdatedAt)} · {L10n.T("library.words", null, d.Words)}", 12, true));
 
-            var row = Ui.Subtle(col, onClick: () => _model.Open(d));
+            var row = Ui.Subtle(col, click: () => _model.Open(d.Uid));
             // NaN lets the row take the height of its content instead of a fixed button height.
             row.Height = double.NaN;
             row.Padding = new Thickness(0);
@@ -252,7 +252,7 @@ public sealed partial class MainWindow
             row.HorizontalContentAlignment = HorizontalAlignment.Left;
             row.ContextFlyout = DocMenu(d);
             // Trashed drafts cannot be dragged out.
-            if (d.DeletedAt == null) DragOut(row, d.Uid);
+            if (d.DeletedAt == null) MakeDraftDraggable(row, d.Uid, null);
             AutomationProperties.SetName(row, d.DisplayTitle);
             _draftsList.Children.Add(row);
         }

@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
     Microsoft.UI.Xaml.Controls.TextBlock? _title, _subtitle, _pageTitle;
     string? _sideKey, _footerKey, _pageKey, _regionKey, _themeKey;              // signatures — paint only on a change
 
-    (Microsoft.UI.Xaml.Controls.TextBlock, Microsoft.UI.Xaml.Controls.Button)? _liveRow;
+    (Microsoft.UI.Xaml.Controls.TextBlock Title, Microsoft.UI.Xaml.Controls.Button Row)? _liveRow;
     bool _closing;    // a deliberate close (Close, Ctrl+W at a page): actually close
     bool _fullScreen;
     Microsoft.UI.Xaml.Controls.Border? _archivedBar;
@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
         foot.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         foot.Children.Add(note2);
         foot.Children.Add(send);
-        panel.Children.Add(Ui.Text(L10n.T("app.feedback.title"), 15, bold: true));
+        panel.Children.Add(Ui.Text(L10n.T("app.feedback.title"), 15, strong: true));
         panel.Children.Add(note);
         panel.Children.Add(box);
         panel.Children.Add(error);
@@ -133,8 +133,9 @@ public sealed partial class MainWindow : Window
             // The button is disabled while the request runs so a second click cannot send twice.
             // It is re-enabled only on failure.
             send.IsEnabled = false;
-            var (sentOK, message) = await Feedback.Send(_model.Account?.Email ?? "",
-                FeedbackMarkup.HtmlFromPlainText(box.Text.Trim()), "");
+            var (sentOK, message) = (true, "");
+            try { await _model.SendFeedback(box.Text.Trim()); }
+            catch (Exception err) { (sentOK, message) = (false, err.Message); }
             if (sentOK)
             {
                 // The draft is cleared only after a successful send, so a failed send keeps the
@@ -181,7 +182,7 @@ public sealed partial class MainWindow : Window
         menu.Items.Add(settings);
         // The update item appears only when the updater is available.
         if (Updater.Available)
-            menu.Items.Add(Ui.Item(L10n.T("mac.menu.check_updates"), _model.CheckForUpdates, "\uE895", true));
+            menu.Items.Add(Ui.Item(L10n.T("mac.menu.check_updates"), () => _ = CheckForUpdatesNow(), "\uE895", true));
         var quit = Ui.Item(L10n.T("win.menu.exit"), Quit);
         quit.KeyboardAcceleratorTextOverride = "Alt+F4";
         menu.Items.Add(quit);
@@ -276,7 +277,7 @@ public sealed partial class MainWindow : Window
         JsonElement exported;
         // Sharing only works from the editor, and only when the editor returns an export; on any
         // other route, or with no export, nothing is shown.
-        if (_model.Route != AppRoute.Editor
+        if (_model.Route != Route.Doc
             || await _model.Editor.ExportAs("rich") is not { } fromEditor)
             return;
         exported = fromEditor;

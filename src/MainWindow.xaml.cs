@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
         // groups keep their catalogue order. An empty group also counts as fully locked, since All
         // is true on no items.
         foreach (var (group, starters) in
-                 StarterCatalogue.Groups.OrderBy(g => g.starters.All(s => locked.Contains(s.Slug)) ? 1 : 0))
+                 StarterCatalogue.Groups.OrderBy(g => g.Items.All(s => locked.Contains(s.Slug)) ? 1 : 0))
         {
             var section = new StackPanel { Spacing = 10 };
             section.Children.Add(new TextBlock

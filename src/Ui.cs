@@ -56,6 +56,9 @@ public static class Ui
     public static FontIcon Icon(string glyph, double size = 16)
         => new() { Glyph = glyph, FontFamily = Icons, FontSize = size };
 
+    /// <summary>The pencil's glyph, as the toolbar and the quota row show it.</summary>
+    public static FontIcon PencilMark(double size) => Icon("\uE70F", size);
+
     public static TextBlock Text(string text, double size = 14, bool dim = false, bool strong = false)
         => new()
         {
