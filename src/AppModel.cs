@@ -14,6 +14,33 @@ public sealed partial class AppModel
 {
     public static AppModel Shared { get; } = new();
 
+    // Built on the UI thread, the first time the window reads Shared.
+    private AppModel()
+    {
+        _queue = DispatcherQueue.GetForCurrentThread();
+        Account = AIWritingPal.Account.Load();
+        Store = OpenStore(Account);
+        SyncStatus = Account != null ? SyncStatus.Synced : SyncStatus.Local;
+        Editor = new EditorHost { OnMessage = Handle, OnStore = HandleStore, Token = () => Account?.Token };
+        Prefs = Prefs.Load();
+        KeepRunning = Defaults.Bool("keepRunning") ?? false;
+        ClosedFolders = Defaults.Node("closedFolders") is JsonArray closed
+            ? closed.Select(u => u?.GetValue<string>() ?? "").ToHashSet() : new();
+        ReloadList();
+        // The last open draft while it is still live, else the newest one, else a new one.
+        var last = Defaults.String("lastUid");
+        CurrentUid = LiveDocs.FirstOrDefault(d => d.Uid == last)?.Uid ?? LiveDocs.FirstOrDefault()?.Uid ?? Store.NewUid();
+        LiveTitle = Current?.Title ?? "";
+        LiveHint = Current?.FirstSentence ?? "";
+        Route = AIWritingPal.Route.Doc;
+        Here = new();
+        SidebarOpen = true;
+        DragFrom = new SideGroup.Recent();
+        Online = IsOnline();
+        Windows.Networking.Connectivity.NetworkInformation.NetworkStatusChanged += _ =>
+            _queue.TryEnqueue(() => { Online = IsOnline(); Notify(); });
+    }
+
     /// <summary>
     /// Signed out, drafts live in drafts.sqlite. Each account has its own file under accounts,
     /// named by its Key.
