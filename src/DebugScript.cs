@@ -7,24 +7,24 @@ namespace AIWritingPal;
 /// </summary>
 public static class DebugScript
 {
-    private static readonly string? File =
+    private static readonly string? Script =
         Environment.GetEnvironmentVariable("AWP_SCRIPT") is { Length: > 0 } f ? Path.GetFullPath(f) : null;
 
     private static bool _started;
 
-    public static bool Asked => File != null;
+    public static bool Asked => Script != null;
 
     /// <summary>The script's folder, where saved files are written.</summary>
-    public static string? SaveDir => File == null ? null : Path.GetDirectoryName(File);
+    public static string? SaveDir => Script == null ? null : Path.GetDirectoryName(Script);
 
     /// <summary>Runs the script once, on the first call after the page has loaded.</summary>
     public static async void StartIfAsked(AppModel model)
     {
-        if (File == null || _started) return;
+        if (Script == null || _started) return;
         _started = true;
         try
         {
-            foreach (var line in System.IO.File.ReadAllLines(File).Select(l => l.Trim()).Where(l => l.Length > 0))
+            foreach (var line in File.ReadAllLines(Script).Select(l => l.Trim()).Where(l => l.Length > 0))
             {
                 Timing.Log("[script] " + line);
                 model.Run(line);
