@@ -205,7 +205,9 @@
     closePanel();
     closeOverlay();
     cur = { uid: d.uid, ySeq: d.y_seq || 0, snapSeq: d.snap_seq || 0 };
-    const text = textOf(d);
+    let text = textOf(d);
+    // A record read from json keeps its own title (a duplicate's "(copy)") in the title line.
+    if (!d.y_state && d.title && d.title !== titleOf(text)) text = text.replace(/^(\s*# +).*/, (_, h) => h + d.title);
     saved = d.y_state || !text ? text : null;   // text read from json is saved as state at once
     setText(text);
     ta.setSelectionRange(0, 0);
@@ -682,8 +684,8 @@
       const u = new SpeechSynthesisUtterance(plainOf(ta.value));
       u.lang = { zh: 'zh-CN', ja: 'ja-JP', es: 'es-ES' }[langOf(ta.value)] || 'en-US';
       u.onend = u.onerror = () => awp({ type: 'reading', on: false });
-      speechSynthesis.speak(u);
       awp({ type: 'reading', on: true });
+      speechSynthesis.speak(u);
     },
     session: sessionPanel,
     rest,
