@@ -150,6 +150,7 @@ public sealed partial class MainWindow
         foreach (var row in _paletteList?.Children.OfType<Button>() ?? [])
             row.Background = row.Tag is int i && i == _paletteIndex
                 ? Ui.Theme("SubtleFillColorSecondaryBrush") : new SolidColorBrush(Colors.Transparent);
+        _paletteList?.Children.OfType<Button>().FirstOrDefault(row => row.Tag is int i && i == _paletteIndex)?.StartBringIntoView();
     }
 
     /// <summary>The "Aa" flyout: the page's display choices.</summary>
