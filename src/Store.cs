@@ -680,33 +680,35 @@ public sealed class Store : IDisposable
     {
         // Counts every doc read, including ones the other store ignored as duplicates.
         int n = 0;
+        // Rows are deleted here only when every read and every copy into other succeeded.
+        bool ok = true;
         // INSERT OR IGNORE: a uid the other store already holds keeps its own copy.
-        Query("SELECT uid, title, content_json, y_state, plain, excerpt, words, lang, starred, created_at, updated_at, deleted_at, archived, folder FROM docs",
+        ok = Query("SELECT uid, title, content_json, y_state, plain, excerpt, words, lang, starred, created_at, updated_at, deleted_at, archived, folder FROM docs",
             null, r => {
             // Copies arrive with on_server 0 and zero clocks. The meta_outbox replay below
             // restores clocks for changes still queued.
-            other.Query(
+            ok = other.Query(
                 "INSERT OR IGNORE INTO docs (uid, title, content_json, y_state, plain, excerpt, words, lang, starred, created_at, updated_at, deleted_at, archived, folder, on_server)\r\nVALUES ($a, $b, $c, $d, $e, $f, $g, $h, $i, $j, $k, $l, $m, $n, 0)",
-                Enumerable.Range(0, 14).Select(i => r.IsDBNull(i) ? null : r.GetValue(i)).ToArray());
-            n++; });
+                Enumerable.Range(0, 14).Select(i => r.IsDBNull(i) ? null : r.GetValue(i)).ToArray()) && ok;
+            n++; }) && ok;
         // Folder clocks are not copied and start at zero; queued folder changes travel in
         // folder_outbox.
-        Query("SELECT uid, name, sort_key, deleted FROM folders", null, r =>
-            other.Query("INSERT OR IGNORE INTO folders (uid, name, sort_key, deleted) VALUES ($a, $b, $c, $d)",
-                new object?[] { r.GetString(0), r.GetString(1), r.GetInt64(2), r.GetInt64(3) }));
-        Query("SELECT uid, field, value, text, clock FROM folder_outbox", null, r =>
-            other.Query("INSERT OR REPLACE INTO folder_outbox (uid, field, value, text, clock) VALUES ($a, $b, $c, $d, $e)",
-                new object?[] { r.GetString(0), r.GetString(1), r.GetInt64(2), r.IsDBNull(3) ? null : r.GetString(3), r.GetInt64(4) }));
-        Query("DELETE FROM folder_outbox", null, null);
-        Query("DELETE FROM folders", null, null);
+        ok = Query("SELECT uid, name, sort_key, deleted FROM folders", null, r =>
+            ok = other.Query("INSERT OR IGNORE INTO folders (uid, name, sort_key, deleted) VALUES ($a, $b, $c, $d)",
+                new object?[] { r.GetString(0), r.GetString(1), r.GetInt64(2), r.GetInt64(3) }) && ok) && ok;
+        ok = Query("SELECT uid, field, value, text, clock FROM folder_outbox", null, r =>
+            ok = other.Query("INSERT OR REPLACE INTO folder_outbox (uid, field, value, text, clock) VALUES ($a, $b, $c, $d, $e)",
+                new object?[] { r.GetString(0), r.GetString(1), r.GetInt64(2), r.IsDBNull(3) ? null : r.GetString(3), r.GetInt64(4) }) && ok) && ok;
+        if (ok) Query("DELETE FROM folder_outbox", null, null);
+        if (ok) Query("DELETE FROM folders", null, null);
         // Runs after the docs copy so the clock UPDATEs in other find their rows, and before docs
         // are deleted here.
-        Query("SELECT uid, field, value, clock, text FROM meta_outbox", null, r => {
+        ok = Query("SELECT uid, field, value, clock, text FROM meta_outbox", null, r => {
             string uid = r.GetString(0), field = r.GetString(1);
             long value = r.GetInt64(2), clock = r.GetInt64(3);
             string? text = r.IsDBNull(4) ? null : r.GetString(4);
-            other.Query("INSERT OR REPLACE INTO meta_outbox (uid, field, value, text, clock) VALUES ($a, $b, $c, $d, $e)",
-                new object?[] { uid, field, value, text, clock });
+            ok = other.Query("INSERT OR REPLACE INTO meta_outbox (uid, field, value, text, clock) VALUES ($a, $b, $c, $d, $e)",
+                new object?[] { uid, field, value, text, clock }) && ok;
             // For rank fields the queued value is the rank itself, so it is written back too. Any
             // other field name maps to the trash clock, as in SetMeta.
             string q = field switch {
@@ -717,11 +719,11 @@ public sealed class Store : IDisposable
                 "folder_rank" => "UPDATE docs SET folder_rank = $c, folder_rank_clock = $a WHERE uid = $b",
                 _ => "UPDATE docs SET deleted_clock = $a WHERE uid = $b"
             };
-            other.Query(q, new object?[] { clock, uid, value }); });
-        Query("DELETE FROM meta_outbox", null, null);
+            ok = other.Query(q, new object?[] { clock, uid, value }) && ok; }) && ok;
+        if (ok) Query("DELETE FROM meta_outbox", null, null);
         // Docs go last because the meta replay above reads nothing from them but needs them moved
         // first.
-        Query("DELETE FROM docs", null, null);
+        if (ok) Query("DELETE FROM docs", null, null);
         return n;
     }
 
@@ -766,8 +768,9 @@ public sealed class Store : IDisposable
     /// <summary>
     /// Parameters bind by position as $a, $b, $c..., so at most 26 args. SQL that names a letter
     /// twice reuses that arg.
+    /// Returns false when the statement failed.
     /// </summary>
-    internal void Query(string sql, object?[]? args = null, Action<SqliteDataReader>? each = null)
+    internal bool Query(string sql, object?[]? args = null, Action<SqliteDataReader>? each = null)
     {
         try
         {
@@ -778,9 +781,10 @@ public sealed class Store : IDisposable
                     c.Parameters.AddWithValue("$" + (char)('a' + i), args[i] switch { null => DBNull.Value, bool b => b ? 1L : 0L, var v => v });
             using var r = c.ExecuteReader();
             // With no callback the reader is still drained so every statement in a batch runs.
-            if (each is null) { while (r.Read()) { } return; }
+            if (each is null) { while (r.Read()) { } return true; }
             while (r.Read()) each(r);
+            return true;
         }
-        catch (Exception ex) { Timing.Log("sqlite: " + ex.Message + " in " + sql.Trim().Split('\n')[0]); }
+        catch (Exception ex) { Timing.Log("sqlite: " + ex.Message + " in " + sql.Trim().Split('\n')[0]); return false; }
     }
 }

@@ -158,6 +158,21 @@ public class SyncTests
     }
 
     [Fact]
+    public void SignInAdoptionKeepsDraftsTheAccountStoreCouldNotTake()
+    {
+        using var local = Setup.NewStore();
+        using var account = Setup.NewStore();
+        local.Write("a", "# Mine\n" + new string('x', 200_000));
+        local.WriteFolder("f1", 60, name: "Work", sortKey: 5);
+        // A full disk: the account's file may not grow.
+        account.Query("PRAGMA max_page_count = 1");
+        local.MoveDrafts(account);
+        Assert.Null(account.RowFor("a"));
+        Assert.Equal("Mine", Assert.Single(local.List()).Title);
+        Assert.Single(local.Folders());
+    }
+
+    [Fact]
     public void OlderCopiesResyncFromTheStartOnce()
     {
         using var s = Setup.NewStore();
