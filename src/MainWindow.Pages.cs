@@ -85,18 +85,21 @@ public sealed partial class MainWindow
         // The key folds in every value the page draws from, so an unchanged key means nothing
         // visible changed. The drafts part takes title length rather than the title text, so a
         // title edit that keeps its length leaves the key unchanged.
+        var folders = string.Join(",", m.Folders.Select(f => f.Uid + f.Name));
         var key = m.Route switch
         {
             Route.Drafts => $"d|{m.DraftsFilter}|{m.DraftsFolder}|{_draftsQuery}|" +
-                string.Join(",", m.Folders.Select(f => f.Uid + f.Name)) + "|" +
+                folders + "|" +
                 string.Join(",", m.Docs.Select(d => d.Uid + d.Title.Length + d.Pinned + d.Archived + d.Folder + d.FolderKey + (d.DeletedAt == null) + d.UpdatedAt)),
             Route.Templates => $"t|{m.Account == null}|{string.Join(",", m.LockedStarters ?? new HashSet<string>())}",
             _ => $"s|{Updater.Ready}|{m.Prefs}|{m.KeepRunning}|{m.Account?.Email}|{m.SigningIn}|{m.LastSync}|{m.PendingDrafts}|{m.SyncingNow}|{_devices?.Count}",
         };
         if (key == _pageKey) return;
-        // While a text box has focus only the list is refilled, so the box being typed into lives on.
-        var refillOnly = m.Route == Route.Drafts && _pageKey.StartsWith("d|") && FocusManager.GetFocusedElement(Root.XamlRoot) is TextBox;
+        // While a text box has focus only the list is refilled, so the box being typed into lives on,
+        // unless the folders changed: the picker is built from them.
+        var refillOnly = m.Route == Route.Drafts && _pageKey.StartsWith("d|") && FocusManager.GetFocusedElement(Root.XamlRoot) is TextBox && folders == _pageFolders;
         _pageKey = key;
+        _pageFolders = folders;
         if (refillOnly && _draftsList != null) { FillDrafts(); return; }
         PageHost.Children.Clear();
         PageHost.Children.Add(m.Route switch

@@ -46,7 +46,7 @@ public sealed partial class MainWindow : Window
         _shareButton, _moreButton, _accountButton;
 
     Microsoft.UI.Xaml.Controls.TextBlock? _title, _subtitle, _pageTitle;
-    string? _sideKey, _footerKey, _pageKey, _regionKey, _themeKey;              // signatures — paint only on a change
+    string? _sideKey, _footerKey, _pageKey, _pageFolders, _regionKey, _themeKey;              // signatures — paint only on a change
 
     (Microsoft.UI.Xaml.Controls.TextBlock Title, Microsoft.UI.Xaml.Controls.Button Row)? _liveRow;
     bool _closing;    // a deliberate close (Close, Ctrl+W at a page): actually close
