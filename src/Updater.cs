@@ -89,9 +89,9 @@ public static class Updater
             // is not on disk.
             await m.DownloadUpdatesAsync(info);
             _ready = info;
-            // Schedules the apply for when the app exits, so a user who never presses Restart
-            // still gets the update.
-            m.WaitExitThenApplyUpdates(info);
+            // Schedules a quiet apply for when the app exits, so a user who never presses Restart
+            // still gets the update without the app opening again.
+            m.WaitExitThenApplyUpdates(info, silent: true, restart: false);
             Timing.Log("update downloaded: " + Ready);
             return Ready;
         }
