@@ -267,7 +267,7 @@ public sealed class EditorHost
   addEventListener('mousedown', () => event({ type: 'pointer', y: 99, down: true }), true);
   window.__awpInline = { 'awp-boot': __BOOT__, 'awp-i18n': __DICT__ };
 })();"
-            .Replace("__KEYS__", keys.ToJsonString()).Replace("__BOOT__", boot.ToJsonString()).Replace("__DICT__", L10n.Raw);
+            .Replace("__KEYS__", keys.ToJsonString()).Replace("__DICT__", L10n.Raw).Replace("__BOOT__", boot.ToJsonString());
     }
 
     void OnWebMessage(CoreWebView2 sender, CoreWebView2WebMessageReceivedEventArgs e)

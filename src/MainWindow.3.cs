@@ -180,6 +180,7 @@ public sealed partial class MainWindow : Window, IComponentConnector
         RefreshOverlay();
 
         NoticeBox.Visibility = m.Notice == null ? Visibility.Collapsed : Visibility.Visible;
+        var freshNotice = NoticeText.Text != (m.Notice ?? "");
         NoticeText.Text = m.Notice ?? "";
         NoticeUndo.Visibility = m.NoticeUndo == null ? Visibility.Collapsed : Visibility.Visible;
 
@@ -188,12 +189,14 @@ public sealed partial class MainWindow : Window, IComponentConnector
                 ? Visibility.Visible
                 : Visibility.Collapsed;
 
-        // Announce the notice instead of leaving the user to find it.
+        // Announce the notice instead of leaving the user to find it: once per new notice, from
+        // its text, since the box itself has no automation peer.
         NoticeBox.Background = Ui.Theme("AcrylicInAppFillColorDefaultBrush");
         NoticeBox.BorderBrush = Ui.Theme("SurfaceStrokeColorFlyoutBrush");
         if (m.Notice != null)
         {
-            AutomationProperties.SetLiveSetting(NoticeBox, AutomationLiveSetting.Polite);
+            AutomationProperties.SetLiveSetting(NoticeText, AutomationLiveSetting.Polite);
+            if (freshNotice) FrameworkElementAutomationPeer.CreatePeerForElement(NoticeText)?.RaiseAutomationEvent(AutomationEvents.LiveRegionChanged);
         }
     }
 

@@ -84,8 +84,7 @@ public sealed partial class MainWindow : Window
         var note = Ui.Text(L10n.T("app.feedback.lead", "email", email), 13, true);
         note.TextWrapping = TextWrapping.Wrap;
         // The box starts from _feedbackDraft, so text typed before the flyout closed comes back.
-        // When the draft is null the box starts empty and the button starts enabled; the first
-        // keystroke corrects the button state.
+        // The button starts enabled only when that draft has text.
         var box = new TextBox()
         {
             Text = _feedbackDraft,
@@ -107,6 +106,7 @@ public sealed partial class MainWindow : Window
         var send = new Button
         {
             Content = L10n.T("app.feedback.send"),
+            IsEnabled = !string.IsNullOrWhiteSpace(_feedbackDraft),
             Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"],
         };
         Grid.SetColumn(send, 1);
@@ -122,10 +122,11 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(foot);
 
         // The typed draft survives closing the flyout.
+        var sending = false;
         box.TextChanged += (_, _) =>
         {
             _feedbackDraft = box.Text;
-            send.IsEnabled = !string.IsNullOrWhiteSpace(box.Text);
+            send.IsEnabled = !sending && !string.IsNullOrWhiteSpace(box.Text);
         };
         send.Click += async (_, _) =>
         {
@@ -133,9 +134,11 @@ public sealed partial class MainWindow : Window
             // The button is disabled while the request runs so a second click cannot send twice.
             // It is re-enabled only on failure.
             send.IsEnabled = false;
+            sending = true;
             var (sentOK, message) = (true, "");
             try { await _model.SendFeedback(box.Text.Trim()); }
             catch (Exception err) { (sentOK, message) = (false, err.Message); }
+            sending = false;
             if (sentOK)
             {
                 // The draft is cleared only after a successful send, so a failed send keeps the

@@ -20,6 +20,7 @@ public sealed class Tray : IDisposable
     readonly Action _open, _exit;
     readonly SubclassProc _proc;
     bool _shown;
+    nint _icon;
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
     struct NOTIFYICONDATA
@@ -43,6 +44,7 @@ public sealed class Tray : IDisposable
     [DllImport("comctl32.dll")] static extern bool RemoveWindowSubclass(nint hWnd, SubclassProc proc, nuint id);
     [DllImport("comctl32.dll")] static extern nint DefSubclassProc(nint hWnd, uint msg, nint wParam, nint lParam);
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern nint LoadImage(nint inst, string name, uint type, int cx, int cy, uint load);
+    [DllImport("user32.dll")] static extern bool DestroyIcon(nint icon);
     [DllImport("user32.dll")] static extern nint CreatePopupMenu();
     [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern bool AppendMenu(nint menu, uint flags, nuint id, string text);
     [DllImport("user32.dll")] static extern int TrackPopupMenu(nint menu, uint flags, int x, int y, int reserved, nint hwnd, nint rect);
@@ -70,7 +72,9 @@ public sealed class Tray : IDisposable
         var data = Data();
         data.uFlags = NIF_MESSAGE | NIF_ICON | NIF_TIP;
         data.uCallbackMessage = WM_APP_TRAY;
-        data.hIcon = LoadImage(0, Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico"), 1, 16, 16, 0x10);
+        // The icon is loaded once and destroyed with the tray.
+        if (_icon == 0) _icon = LoadImage(0, Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico"), 1, 16, 16, 0x10);
+        data.hIcon = _icon;
         data.szTip = tip;
         _shown = Shell_NotifyIcon(NIM_ADD, ref data);
         Timing.Log($"tray: {(_shown ? "shown" : "could not be added")}");
@@ -89,6 +93,7 @@ public sealed class Tray : IDisposable
         // The icon is removed before the subclass, while the window can still receive its
         // messages.
         Hide();
+        DestroyIcon(_icon);
         RemoveWindowSubclass(_hwnd, _proc, 41);
     }
 
