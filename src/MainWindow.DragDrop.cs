@@ -105,7 +105,7 @@ namespace AIWritingPal
         }
 
         /// Drop a dragged draft onto an element: the handler gets the draft and whether it landed on the lower half.
-        private void AcceptDraftDrop(Microsoft.UI.Xaml.FrameworkElement el, Action<string, bool> dropped)
+        private void AcceptDraftDrop(FrameworkElement el, Action<string, bool> dropped)
         {
             // Only a Control can show the insert line; other elements still accept the drop but
             // give no line feedback.
@@ -113,7 +113,7 @@ namespace AIWritingPal
             el.AllowDrop = true;
             el.DragOver += delegate (object _, DragEventArgs d)
             {
-                if (!d.DataView.Contains(MainWindow.DraftFormat))
+                if (!d.DataView.Contains(DraftFormat))
                     return;
                 // Copy is accepted only for the draft format, so other dragged content is refused
                 // here.
@@ -123,20 +123,20 @@ namespace AIWritingPal
                     Line(lineOn, d.GetPosition(el).Y >= el.ActualHeight / 2);
                 }
             };
-            el.DragLeave += delegate (object _, DragEventArgs _) { if (lineOn != null) MainWindow.Line(lineOn, null); };
+            el.DragLeave += delegate (object _, DragEventArgs _) { if (lineOn != null) Line(lineOn, null); };
             el.Drop += async delegate (object _, DragEventArgs d)
             {
                 bool below = d.GetPosition(el).Y >= el.ActualHeight / 2;
-                if (lineOn != null) MainWindow.Line(lineOn, null);
+                if (lineOn != null) Line(lineOn, null);
                 // Drops that carry no draft are ignored without taking a deferral.
-                if (!d.DataView.Contains(MainWindow.DraftFormat))
+                if (!d.DataView.Contains(DraftFormat))
                     return;
                 var deferral = d.GetDeferral();
                 try
                 {
                     try
                     {
-                        if (await d.DataView.GetDataAsync(MainWindow.DraftFormat) is string uid)
+                        if (await d.DataView.GetDataAsync(DraftFormat) is string uid)
                         {
                             dropped(uid, below);
                         }
@@ -183,12 +183,12 @@ namespace AIWritingPal
         }
 
         /// Makes a side entry draggable as a draft; its markdown also travels as a temporary file.
-        private void MakeDraftDraggable(Microsoft.UI.Xaml.UIElement el, string uid, SideGroup? group)
+        private void MakeDraftDraggable(UIElement el, string uid, SideGroup? group)
         {
             el.CanDrag = true;
             el.DragStarting += async delegate (UIElement _, DragStartingEventArgs e)
             {
-                e.Data.SetData(MainWindow.DraftFormat, uid);
+                e.Data.SetData(DraftFormat, uid);
                 // Drop targets read DragFrom to learn where the draft came from; an entry with no
                 // group is treated as coming from Recent.
                 _model.DragFrom = group ?? new SideGroup.Recent();
@@ -210,8 +210,7 @@ namespace AIWritingPal
                             Directory.CreateDirectory(temp);
                             string tempPath = Path.Combine(temp, AppModel.FileBase(first, _model.LiveDocs.FirstOrDefault(x => x.Uid == uid)?.FirstSentence ?? "") + ".md");
                             await File.WriteAllTextAsync(tempPath, md);
-                            var data = e.Data;
-                            data.SetStorageItems([await Windows.Storage.StorageFile.GetFileFromPathAsync(tempPath)]);
+                            e.Data.SetStorageItems([await Windows.Storage.StorageFile.GetFileFromPathAsync(tempPath)]);
                         }
                         // The operation is set even when no markdown is returned, so the draft can
                         // still be dragged by uid alone.
@@ -254,8 +253,8 @@ namespace AIWritingPal
             box.Children.Add(col);
         }
 
-        private void Focus_Toggled(object sender, RoutedEventArgs _2) => _model.SetPrefs(_model.Prefs with { FocusParagraph = ((ToggleSwitch)sender).IsOn });
-        private void Authorship_Toggled(object sender, RoutedEventArgs _2) => _model.SetPrefs(_model.Prefs with { ShowAuthorship = ((ToggleSwitch)sender).IsOn });
+        private void Focus_Toggled(object sender, RoutedEventArgs e) => _model.SetPrefs(_model.Prefs with { FocusParagraph = ((ToggleSwitch)sender).IsOn });
+        private void Authorship_Toggled(object sender, RoutedEventArgs e) => _model.SetPrefs(_model.Prefs with { ShowAuthorship = ((ToggleSwitch)sender).IsOn });
 
         private async Task SaveFileAsync(string name, byte[] data)
         {

@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
         Application.Current.Exit();
     }
 
-    static Guid _dtmId = new(0xA5CAEE9B, 0x8708, 0x49D1, 0x8D, 0x36, 0x67, 0xD2, 0x5A, 0x8D, 0xA0, 0x0C);
+    static Guid _dataTransferManagerIid = new(0xA5CAEE9B, 0x8708, 0x49D1, 0x8D, 0x36, 0x67, 0xD2, 0x5A, 0x8D, 0xA0, 0x0C);
 
     /// <summary>Lists a menu's entries as text lines, submenus indented under their title, with
     /// shortcuts and disabled entries marked.</summary>

@@ -393,10 +393,10 @@ public sealed partial class MainWindow : Window, IComponentConnector
         var footer = new Grid { ColumnSpacing = 2 };
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         footer.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        var row = FeedbackButton();
-        Grid.SetColumn(row, 1);
+        var feedback = FeedbackButton();
+        Grid.SetColumn(feedback, 1);
         footer.Children.Add(_accountButton);
-        footer.Children.Add(row);
+        footer.Children.Add(feedback);
         SideFooter.Children.Add(footer);
     }
 

@@ -19,13 +19,13 @@ public sealed partial class MainWindow : Window
 {
     MenuFlyout DocMenu(DocRow d, SideGroup? group = null)
     {
-        var m = new MenuFlyout();
+        var menu = new MenuFlyout();
         // Trashed documents, those with DeletedAt set, get only restore and permanent delete.
         // Every other action is offered only for live documents.
         if (d.DeletedAt == null)
         {
-            m.Items.Add(Ui.Item(L10n.T("win.open"), () => _model.Open(d.Uid), glyph: "\uE8E5"));
-            m.Items.Add(Ui.Item(L10n.T(d.Pinned ? "mac.menu.unpin" : "mac.menu.pin"), () => _model.TogglePin(d.Uid),
+            menu.Items.Add(Ui.Item(L10n.T("win.open"), () => _model.Open(d.Uid), glyph: "\uE8E5"));
+            menu.Items.Add(Ui.Item(L10n.T(d.Pinned ? "mac.menu.unpin" : "mac.menu.pin"), () => _model.TogglePin(d.Uid),
                 glyph: d.Pinned ? "\uE77A" : "\uE718"));
             // The reorder entries appear only in the pinned sidebar group and only when there is
             // something to reorder. A single pin gets no move items.
@@ -36,27 +36,27 @@ public sealed partial class MainWindow : Window
                 var idx = _model.Pinned.FindIndex(x => x.Uid == d.Uid);
                 // Only enabled when the item is not already first. idx - 1 is the slot in front of
                 // the previous pin.
-                m.Items.Add(Ui.Item(L10n.T("mac.menu.move_up"), () => _model.PlacePinned(d.Uid, idx - 1), "\uE74A",
+                menu.Items.Add(Ui.Item(L10n.T("mac.menu.move_up"), () => _model.PlacePinned(d.Uid, idx - 1), "\uE74A",
                     idx > 0));
                 // The target is idx + 2 rather than idx + 1, so PlacePinned takes an insertion
                 // index counted before the item is removed. With three pins and the item at 0,
                 // passing 2 lands it after the item now at 1.
-                m.Items.Add(Ui.Item(L10n.T("mac.menu.move_down"), () => _model.PlacePinned(d.Uid, idx + 2), "\uE74B",
+                menu.Items.Add(Ui.Item(L10n.T("mac.menu.move_down"), () => _model.PlacePinned(d.Uid, idx + 2), "\uE74B",
                     idx < _model.Pinned.Count - 1));
             }
-            m.Items.Add(Ui.Sub(L10n.T("app.folder.move_to"), "\uE8B7", FolderItems(d.Uid)));
-            m.Items.Add(Ui.Item(L10n.T(d.Archived ? "library.action.unarchive" : "library.action.archive"),
+            menu.Items.Add(Ui.Sub(L10n.T("app.folder.move_to"), "\uE8B7", FolderItems(d.Uid)));
+            menu.Items.Add(Ui.Item(L10n.T(d.Archived ? "library.action.unarchive" : "library.action.archive"),
                 () => _model.ToggleArchive(d.Uid), glyph: "\uE7B8"));
-            m.Items.Add(new MenuFlyoutSeparator());
-            m.Items.Add(Ui.Item(L10n.T("mac.menu.trash"), () => _model.Trash(d.Uid), glyph: "\uE74D"));
+            menu.Items.Add(new MenuFlyoutSeparator());
+            menu.Items.Add(Ui.Item(L10n.T("mac.menu.trash"), () => _model.Trash(d.Uid), glyph: "\uE74D"));
         }
         else
         {
-            m.Items.Add(Ui.Item(L10n.T("library.action.restore"), () => _model.Restore(d.Uid), glyph: "\uE7A7"));
-            m.Items.Add(Ui.Item(L10n.T("library.action.delete_forever"), () => _model.DeleteForever(d.Uid),
+            menu.Items.Add(Ui.Item(L10n.T("library.action.restore"), () => _model.Restore(d.Uid), glyph: "\uE7A7"));
+            menu.Items.Add(Ui.Item(L10n.T("library.action.delete_forever"), () => _model.DeleteForever(d.Uid),
                 glyph: "\uE74D"));
         }
-        return m;
+        return menu;
     }
 
     Border ArchivedBar()
@@ -71,7 +71,7 @@ public sealed partial class MainWindow : Window
         row.Children.Add(icon); row.Children.Add(text); row.Children.Add(button);
         // Starts collapsed. Something else shows it for archived documents, and its button
         // unarchives the current one.
-        var panel = new Border
+        return new Border
         {
             Child = row, Padding = new Thickness(14, 6, 8, 6),
             Margin = new Thickness(0, 10, 0, 0), CornerRadius = new CornerRadius(8),
@@ -80,7 +80,6 @@ public sealed partial class MainWindow : Window
             Background = Ui.Theme("AcrylicInAppFillColorDefaultBrush"),
             BorderBrush = Ui.Theme("SurfaceStrokeColorFlyoutBrush"), BorderThickness = new Thickness(1)
         };
-        return panel;
     }
 
     public MainWindow()
@@ -265,9 +264,9 @@ public sealed partial class MainWindow : Window
             // The title menu opens only on the editor route. On other pages the click does
             // nothing.
             if (_model.Route != Route.Doc) return;
-            var m = new MenuFlyout();
-            Ui.Fill(m.Items, CommandTable.Surfaces.Title, _model);
-            m.ShowAt(_titleButton, new FlyoutShowOptions { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft });
+            var titleMenu = new MenuFlyout();
+            Ui.Fill(titleMenu.Items, CommandTable.Surfaces.Title, _model);
+            titleMenu.ShowAt(_titleButton, new FlyoutShowOptions { Placement = FlyoutPlacementMode.BottomEdgeAlignedLeft });
         };
         _pageTitle = Ui.Text("", 14, false, true);
         _pageTitle.VerticalAlignment = VerticalAlignment.Center;
@@ -287,9 +286,9 @@ public sealed partial class MainWindow : Window
         _moreButton = Ui.Subtle(Ui.Icon("\uE712", 16), L10n.T("editor.more"));
         _moreButton.Click += (_, _) =>
         {
-            var m = new MenuFlyout();
-            Ui.Fill(m.Items, CommandTable.Surfaces.More, _model);
-            m.ShowAt(_moreButton);
+            var moreMenu = new MenuFlyout();
+            Ui.Fill(moreMenu.Items, CommandTable.Surfaces.More, _model);
+            moreMenu.ShowAt(_moreButton);
         };
         foreach (var item in new UIElement[] { _pencilButton, Divider(), _displayButton, focus, Divider(), _shareButton, _moreButton })
             BarTools.Children.Add(item);

@@ -84,8 +84,8 @@ public sealed partial class MainWindow
             // still take a drop; a null background would not receive the drag.
             if (files.Count == 0)
             {
-                var doc = Ui.Text(L10n.T("app.folder.empty"), 12.5, true, false);
-                var slot = new Border { Child = doc, Padding = new Thickness(40, 6, 8, 8),
+                var empty = Ui.Text(L10n.T("app.folder.empty"), 12.5, true, false);
+                var slot = new Border { Child = empty, Padding = new Thickness(40, 6, 8, 8),
                     Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Colors.Transparent) };
                 AcceptDraftDrop(slot, (uid, _) => _model.MoveToFolder(uid, folder.Uid));
                 SideList.Children.Add(slot);
@@ -206,12 +206,12 @@ public sealed partial class MainWindow
             if (!_devicesAsked) { _devicesAsked = true; _ = LoadDevices(); }
             foreach (var device in _devices ?? [])
             {
-                FrameworkElement device_action;
+                FrameworkElement deviceAction;
                 // The row whose id matches this account's device gets a label instead of a
                 // sign-out button.
                 if (Json.Int(device, "id") == model.Account.Device)
                 {
-                    device_action = Ui.Text(L10n.T("mac.devices.this"), 13, true, false);
+                    deviceAction = Ui.Text(L10n.T("mac.devices.this"), 13, true, false);
                 }
                 else
                 {
@@ -224,11 +224,11 @@ public sealed partial class MainWindow
                         try { await Account.Request("DELETE", "/devices/" + id); } catch { }
                         await LoadDevices();
                     };
-                    device_action = forget;
+                    deviceAction = forget;
                 }
                 stack.Children.Add(Card(Json.Str(device, "name") ?? "",
                     Store.Date(Json.Str(device, "last_seen_at")) is { } seen ? L10n.When(seen) : null,
-                    device_action));
+                    deviceAction));
             }
         }
         else
@@ -254,7 +254,6 @@ public sealed partial class MainWindow
             null, data));
 
         stack.Children.Add(Section(L10n.T("mac.settings.about")));
-        var v = Updater.Version;
         if (Updater.Ready is { } ready)
         {
             // A downloaded update sits at the top of About, with the one
@@ -272,7 +271,7 @@ public sealed partial class MainWindow
         }
         var site = new HyperlinkButton { Content = "product-site.example" };
         site.Click += (_, _) => EditorHost.Open(AppModel.SiteUrl("/"));
-        stack.Children.Add(Card(L10n.T("brand.name") + " · " + L10n.T("mac.about.version", "version", v),
+        stack.Children.Add(Card(L10n.T("brand.name") + " · " + L10n.T("mac.about.version", "version", Updater.Version),
             "© 2026 Sample Works LLC", site));
         var diagnostics = new Button { Content = L10n.T("win.diagnostics.open") };
         diagnostics.Click += (_, _) =>

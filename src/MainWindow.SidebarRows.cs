@@ -14,20 +14,20 @@ public sealed partial class MainWindow : Window
 {
     private FrameworkElement FoldersLabel()
     {
-        Grid plabel = new();
-        plabel.Margin = new(10, 14, 4, 3);
-        plabel.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
-        plabel.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-        TextBlock pheader = Ui.Text(L10n.T("app.nav.folders"), 12, true, false);
-        pheader.VerticalAlignment = VerticalAlignment.Center;
-        Button pnew = Ui.Subtle(Ui.Icon("\uE710", 11), L10n.T("app.folder.new"), () => _model.NewFolder());
-        pnew.Height = 24;
-        pnew.MinWidth = 26;
-        pnew.Padding = new(5, 0, 5, 0);
-        Grid.SetColumn(pnew, 1);
-        plabel.Children.Add(pheader);
-        plabel.Children.Add(pnew);
-        return plabel;
+        Grid label = new();
+        label.Margin = new(10, 14, 4, 3);
+        label.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
+        label.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        TextBlock header = Ui.Text(L10n.T("app.nav.folders"), 12, true, false);
+        header.VerticalAlignment = VerticalAlignment.Center;
+        Button add = Ui.Subtle(Ui.Icon("\uE710", 11), L10n.T("app.folder.new"), () => _model.NewFolder());
+        add.Height = 24;
+        add.MinWidth = 26;
+        add.Padding = new(5, 0, 5, 0);
+        Grid.SetColumn(add, 1);
+        label.Children.Add(header);
+        label.Children.Add(add);
+        return label;
     }
 
     /// Factored row: stretched content with a 3px accent bar on the selected row.
@@ -113,7 +113,7 @@ public sealed partial class MainWindow : Window
         }
         else if (!string.IsNullOrEmpty(doc.FirstSentence))
         {
-            title = doc.FirstSentence!;
+            title = doc.FirstSentence;
             hint = true;
         }
         else
@@ -122,11 +122,11 @@ public sealed partial class MainWindow : Window
             hint = true;
         }
 
-        Grid doccontent = new();
+        Grid content = new();
         // Documents inside a folder are indented past the folder's chevron and glyph.
-        doccontent.Margin = new(group is SideGroup.InFolder ? 36 : 12, 0, 4, 0);
-        doccontent.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
-        doccontent.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
+        content.Margin = new(group is SideGroup.InFolder ? 36 : 12, 0, 4, 0);
+        content.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
+        content.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         TextBlock label = Ui.Text(title, 14, hint, false);
         label.VerticalAlignment = VerticalAlignment.Center;
         Button pin = Ui.Subtle(Ui.Icon(doc.Pinned ? "\uE77A" : "\uE718", 12), L10n.T(doc.Pinned ? "mac.menu.unpin" : "mac.menu.pin"), () => _model.TogglePin(doc.Uid));
@@ -136,10 +136,10 @@ public sealed partial class MainWindow : Window
         // The pin toggle is hidden until the pointer enters the row.
         pin.Visibility = Visibility.Collapsed;
         Grid.SetColumn(pin, 1);
-        doccontent.Children.Add(label);
-        doccontent.Children.Add(pin);
+        content.Children.Add(label);
+        content.Children.Add(pin);
 
-        Button row = RowButton(doccontent, current, () => _model.Open(doc.Uid));
+        Button row = RowButton(content, current, () => _model.Open(doc.Uid));
         // The live row is recorded for the current document even when the editor page is not
         // showing, so title updates can still reach it.
         if (doc.Uid == m.CurrentUid)
@@ -280,7 +280,7 @@ public sealed partial class MainWindow : Window
         content.VerticalAlignment = VerticalAlignment.Center;
         // Every drop on the zone places the item first. The edge flag is ignored.
         AcceptDraftDrop(drop, (uid, _) => _model.PlacePinned(uid, 0));
-        // These handlers run after the ones AcceptDraft adds. They change only the border colour,
+        // These handlers run after the ones AcceptDraftDrop adds. They change only the border colour,
         // not whether the drop is accepted.
         drop.DragOver += (_, _) => drop.BorderBrush = Ui.Theme("TextFillColorPrimaryBrush");
         drop.DragLeave += (_, _) => drop.BorderBrush = Ui.Theme("TextFillColorTertiaryBrush");

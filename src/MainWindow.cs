@@ -81,8 +81,8 @@ public sealed partial class MainWindow : Window
         var email = _model.Account?.Email ?? "";
         var panel = new StackPanel() { Width = 320, Spacing = 10 };
 
-        var note = Ui.Text(L10n.T("app.feedback.lead", "email", email), 13, true);
-        note.TextWrapping = TextWrapping.Wrap;
+        var lead = Ui.Text(L10n.T("app.feedback.lead", "email", email), 13, true);
+        lead.TextWrapping = TextWrapping.Wrap;
         // The box starts from _feedbackDraft, so text typed before the flyout closed comes back.
         // The button starts enabled only when that draft has text.
         var box = new TextBox()
@@ -99,9 +99,9 @@ public sealed partial class MainWindow : Window
         error.Foreground = Ui.Brush(0xC42B1C);
         error.TextWrapping = TextWrapping.Wrap;
         error.Visibility = Visibility.Collapsed;
-        var note2 = Ui.Text(L10n.T("app.feedback.note"), 11.5, true);
-        note2.TextWrapping = TextWrapping.Wrap;
-        note2.VerticalAlignment = VerticalAlignment.Center;
+        var note = Ui.Text(L10n.T("app.feedback.note"), 11.5, true);
+        note.TextWrapping = TextWrapping.Wrap;
+        note.VerticalAlignment = VerticalAlignment.Center;
 
         var send = new Button
         {
@@ -113,10 +113,10 @@ public sealed partial class MainWindow : Window
         var foot = new Grid() { ColumnSpacing = 12 };
         foot.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         foot.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-        foot.Children.Add(note2);
+        foot.Children.Add(note);
         foot.Children.Add(send);
         panel.Children.Add(Ui.Text(L10n.T("app.feedback.title"), 15, strong: true));
-        panel.Children.Add(note);
+        panel.Children.Add(lead);
         panel.Children.Add(box);
         panel.Children.Add(error);
         panel.Children.Add(foot);
@@ -154,22 +154,22 @@ public sealed partial class MainWindow : Window
             }
         };
         // Ctrl+Enter sends.
-        var cmdEnter = new Microsoft.UI.Xaml.Input.KeyboardAccelerator
+        var ctrlEnter = new Microsoft.UI.Xaml.Input.KeyboardAccelerator
             { Key = VirtualKey.Enter, Modifiers = VirtualKeyModifiers.Control };
         // Invoking through the automation peer runs the same Click handler as a mouse click. The
         // key press is marked handled even while sending is disabled, so Ctrl+Enter never inserts
         // a newline in the box.
-        cmdEnter.Invoked += (_, e) => { if (send.IsEnabled) { new ButtonAutomationPeer(send).Invoke(); } e.Handled = true; };
-        box.KeyboardAccelerators.Add(cmdEnter);
+        ctrlEnter.Invoked += (_, e) => { if (send.IsEnabled) { new ButtonAutomationPeer(send).Invoke(); } e.Handled = true; };
+        box.KeyboardAccelerators.Add(ctrlEnter);
 
-        var fl = new Flyout { Content = panel };
-        fl.Opened += (_, _) => box.Focus(FocusState.Programmatic);
+        var flyout = new Flyout { Content = panel };
+        flyout.Opened += (_, _) => box.Focus(FocusState.Programmatic);
         var anchor = _accountButton;
         // The sidebar's button is only in the visual tree while the sidebar shows and Focus is not up.
         if (anchor != null && anchor.XamlRoot != null && _model.SidebarOpen && !_model.InFocus)
-            fl.ShowAt(anchor, new FlyoutShowOptions { Placement = FlyoutPlacementMode.TopEdgeAlignedLeft });
+            flyout.ShowAt(anchor, new FlyoutShowOptions { Placement = FlyoutPlacementMode.TopEdgeAlignedLeft });
         else
-            fl.ShowAt(Root, new FlyoutShowOptions { Placement = FlyoutPlacementMode.Bottom, Position = new Point(Root.ActualWidth / 2, Root.ActualHeight * 0.15) });
+            flyout.ShowAt(Root, new FlyoutShowOptions { Placement = FlyoutPlacementMode.Bottom, Position = new Point(Root.ActualWidth / 2, Root.ActualHeight * 0.15) });
     }
 
     public MenuFlyout AppMenu()
@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window
             {
                 var item = new RadioMenuFlyoutItem { Text = L10n.T("app.theme." + theme), IsChecked = m.Prefs.Theme == theme, GroupName = "theme" };
                 item.Click += (_, _) => m.SetPrefs(m.Prefs with { Theme = theme });
-                return (MenuFlyoutItemBase)item;
+                return item;
             })));
 
         var lang = new List<MenuFlyoutItemBase>();
@@ -277,13 +277,11 @@ public sealed partial class MainWindow : Window
 
     async Task SystemShare()
     {
-        JsonElement exported;
         // Sharing only works from the editor, and only when the editor returns an export; on any
         // other route, or with no export, nothing is shown.
         if (_model.Route != Route.Doc
-            || await _model.Editor.ExportAs("rich") is not { } fromEditor)
+            || await _model.Editor.ExportAs("rich") is not { } exported)
             return;
-        exported = fromEditor;
         var text = Json.Str(exported, "text") ?? "";
         // An empty or whitespace-only draft opens no share panel at all.
         if (string.IsNullOrWhiteSpace(text)) return;
@@ -295,7 +293,7 @@ public sealed partial class MainWindow : Window
             // is opened the same way.
             var interop = DataTransferManager.As<IDataTransferManagerInterop>();
             var manager = MarshalInterface<DataTransferManager>.FromAbi(
-                interop.GetForWindow(Hwnd, ref _dtmId));
+                interop.GetForWindow(Hwnd, ref _dataTransferManagerIid));
             TypedEventHandler<DataTransferManager, DataRequestedEventArgs>? handler = null;
             handler = (sender, e) =>
             {
