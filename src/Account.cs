@@ -168,11 +168,10 @@ public static class Account
 
         if (!resp.IsSuccessStatusCode)
         {
-            var status = resp.StatusCode;
             var code = Json.Obj(doc, "error") is { } err ? Json.Str(err, "code") : null;
             // Without an error code in the body the code is built from the status: a bare 502
             // becomes "http_502".
-            throw new ApiException((int)status, code ?? "http_" + (int)resp.StatusCode);
+            throw new ApiException((int)resp.StatusCode, code ?? "http_" + (int)resp.StatusCode);
         }
         return doc;
     }
@@ -243,12 +242,12 @@ public static class Account
             new JsonObject { ["code"] = code, ["name"] = Environment.MachineName, ["platform"] = "windows" },
             auth: false);
         var user = Json.Obj(res, "user") ?? default;
-        var ai = new AccountInfo(Json.Str(res, "token") ?? "", Json.Int(res, "device"), Json.Int(user, "id"),
+        var info = new AccountInfo(Json.Str(res, "token") ?? "", Json.Int(res, "device"), Json.Int(user, "id"),
             Json.Str(user, "name") ?? "", Json.Str(user, "email") ?? "");
         // An empty token is refused before Save, so the stored account is left as it was.
-        if (ai.Token.Length == 0)
+        if (info.Token.Length == 0)
             throw new ApiException(0, "no_token");
-        Save(ai);
-        return ai;
+        Save(info);
+        return info;
     }
 }

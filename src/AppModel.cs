@@ -618,9 +618,9 @@ public sealed partial class AppModel
     public void Open(string uid)
     {
         // Opening the draft already open skips the reload, so the editor keeps its state.
-        var previous = uid == CurrentUid;
+        var alreadyOpen = uid == CurrentUid;
         if (Route != AIWritingPal.Route.Doc) { Route = AIWritingPal.Route.Doc; Notify(); }
-        if (!previous) { CurrentUid = uid; LoadCurrent(); }
+        if (!alreadyOpen) { CurrentUid = uid; LoadCurrent(); }
         Editor.Focus();
     }
 
@@ -1423,7 +1423,7 @@ public sealed partial class AppModel
     /// <summary>
     /// The undo is taken before DismissNotice clears it.
     /// </summary>
-    public void UndoNotice() { var a = NoticeUndo; DismissNotice(); a?.Invoke(); }
+    public void UndoNotice() { var undo = NoticeUndo; DismissNotice(); undo?.Invoke(); }
 
     // A new language takes effect on restart; the reading position is kept.
     public async Task ChooseLanguage(string? code)

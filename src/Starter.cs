@@ -27,24 +27,24 @@ public sealed class Starter
     {
         // Every label, placeholder and option key hangs off this prefix, for example
         // tpl.memo.topic.ph.
-        var id = $"tpl.{Slug}";
-        JsonArray json = new();
+        var prefix = $"tpl.{Slug}";
+        JsonArray fields = new();
         foreach (var f in Fields)
         {
-            JsonArray os = new();
+            JsonArray options = new();
             // Options come from one comma-separated translated string; blanks are dropped, so "A,
             // ,B," gives ["A","B"].
             if (f.Type == "select")
-                foreach (var o in L10n.T($"{id}.{f.Key}.options").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0))
-                    os.Add(o);
-            json.Add(new JsonObject
+                foreach (var o in L10n.T($"{prefix}.{f.Key}.options").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0))
+                    options.Add(o);
+            fields.Add(new JsonObject
             {
                 ["key"] = f.Key,
                 ["type"] = f.Type,
                 ["required"] = f.Required,
-                ["label"] = L10n.T($"{id}.{f.Key}"),
-                ["placeholder"] = f.Type == "select" ? "" : L10n.T($"{id}.{f.Key}.ph"),
-                ["options"] = os,
+                ["label"] = L10n.T($"{prefix}.{f.Key}"),
+                ["placeholder"] = f.Type == "select" ? "" : L10n.T($"{prefix}.{f.Key}.ph"),
+                ["options"] = options,
             });
         }
         return new JsonObject
@@ -53,7 +53,7 @@ public sealed class Starter
             ["title"] = Title,
             ["about"] = About,
             ["locked"] = locked,
-            ["fields"] = json,
+            ["fields"] = fields,
             ["opts"] = new JsonObject
             {
                 ["tone"] = Opts.Contains("tone"),

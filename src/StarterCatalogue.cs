@@ -31,8 +31,8 @@ public static class StarterCatalogue
                     Except = Strings(s, "except"),
                     Opts = Strings(s, "opts") ?? Array.Empty<string>(),
                     Fields = Json.Obj(s, "fields") is { } f
-                        ? f.EnumerateArray().Select(f => new Starter.Field(
-                            Json.Str(f, "key") ?? "", Json.Str(f, "type") ?? "text", Json.Flag(f, "required"))).ToList()
+                        ? f.EnumerateArray().Select(field => new Starter.Field(
+                            Json.Str(field, "key") ?? "", Json.Str(field, "type") ?? "text", Json.Flag(field, "required"))).ToList()
                         : new List<Starter.Field>(),
                 });
 

@@ -169,7 +169,7 @@ public sealed class Store : IDisposable
         Uid = r.GetString(0), Title = r.GetString(1), Excerpt = r.GetString(2),
         Words = (int)r.GetInt64(3), Lang = r.IsDBNull(4) ? null : r.GetString(4),
         Pinned = r.GetInt64(5) != 0, CreatedAt = r.GetDouble(6), UpdatedAt = r.GetDouble(7),
-        DeletedAt = r.IsDBNull(8) ? (double?)null : r.GetDouble(8), PinKey = r.GetInt64(9),
+        DeletedAt = r.IsDBNull(8) ? null : r.GetDouble(8), PinKey = r.GetInt64(9),
         Archived = r.GetInt64(10) != 0, Folder = r.IsDBNull(11) || r.GetString(11).Length == 0 ? null : r.GetString(11),
         FolderKey = r.GetInt64(12),
     };
@@ -530,10 +530,10 @@ public sealed class Store : IDisposable
     private (long pin, long rank, long del, long arc, long fol, long folRank) Clocks(string uid)
     {
         // All zeros when the row is missing, so a new clock becomes max(given, 1).
-        var z = (0L, 0L, 0L, 0L, 0L, 0L);
+        var clocks = (0L, 0L, 0L, 0L, 0L, 0L);
         Query("SELECT pinned_clock, pin_rank_clock, deleted_clock, archived_clock, folder_clock, folder_rank_clock FROM docs WHERE uid = $a",
-              new object[] { uid }, r => z = (r.GetInt64(0), r.GetInt64(1), r.GetInt64(2), r.GetInt64(3), r.GetInt64(4), r.GetInt64(5)));
-        return z;
+              new object[] { uid }, r => clocks = (r.GetInt64(0), r.GetInt64(1), r.GetInt64(2), r.GetInt64(3), r.GetInt64(4), r.GetInt64(5)));
+        return clocks;
     }
 
     public List<(string uid, string field, long value, string? text, long clock)> MetaOutbox()
