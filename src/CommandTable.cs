@@ -119,7 +119,7 @@ public static class CommandTable
         }
         catch (Exception e)
         {
-            Timing.Log("commands.json is missing: run windows/build.sh — " + e.Message);
+            Timing.Log("commands.json is missing: " + e.Message);
         }
     }
 

@@ -30,7 +30,7 @@ public sealed class EditorHost
     };
 
     readonly string _pageDir = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "Assets", "editor"));
-    readonly string _origin = Account.Origin;   // ADR-0217: the account service's origin
+    readonly string _origin = Account.Origin;   // the account service's origin
 
     /// <summary>Receives app messages from the page.</summary>
     public Action<string, JsonElement> OnMessage = (_, _) => { };
@@ -49,7 +49,7 @@ public sealed class EditorHost
         try
         {
             var options = new CoreWebView2EnvironmentOptions { Language = L10n.Lang };
-            // Chromium's own scrollbars are white (GH-284); overlay scrollbars
+            // Chromium's own scrollbars are white; overlay scrollbars
             // draw over the page, which is also what macOS WebKit does.
             try { options.ScrollBarStyle = CoreWebView2ScrollbarStyle.FluentOverlay; } catch { }
             var env = await CoreWebView2Environment.CreateWithOptionsAsync(
@@ -70,7 +70,7 @@ public sealed class EditorHost
             settings.AreDevToolsEnabled = Defaults.TestSet != null;   // for harness runs only
 
             // The app's own origin serves the assets, and the account service's
-            // origin carries the session (ADR-0217 in the shared block): the
+            // origin carries the session: the
             // app reaches it with Bearer tokens instead of cookies.
             core.AddWebResourceRequestedFilter(_origin + "/__app/*", CoreWebView2WebResourceContext.All);
             core.AddWebResourceRequestedFilter(_origin + "/api/*", CoreWebView2WebResourceContext.All);
@@ -89,7 +89,7 @@ public sealed class EditorHost
                 try { core.Reload(); } catch { }
             };
 
-            // Engine boot runs before engine scripts in the page world (ADR-0207)
+            // Engine boot runs before engine scripts in the page world
             await core.AddScriptToExecuteOnDocumentCreatedAsync(BootScript(prefs, first, signedIn, place));
             core.Navigate(_origin + "/__app/index.html");
         }
@@ -160,7 +160,7 @@ public sealed class EditorHost
         Open(e.Uri);
     }
 
-    /// <summary>Opens http/https/mailto links in the default handler (ADR-0207).</summary>
+    /// <summary>Opens http/https/mailto links in the default handler.</summary>
     public static void Open(string url)
     {
         // Other schemes, such as file: or javascript:, are dropped without a message.
@@ -181,7 +181,7 @@ public sealed class EditorHost
 
     void OnContextMenu(CoreWebView2 sender, CoreWebView2ContextMenuRequestedEventArgs e)
     {
-        // MENUS.md: the native menu holds Cut, Copy, Paste and the Spelling
+        // The native menu holds Cut, Copy, Paste and the Spelling
         // commands; visible-boundary separators stand, duplicates stay out.
         try
         {
@@ -207,7 +207,7 @@ public sealed class EditorHost
         catch (Exception ex) { Timing.Log("context menu: " + ex.Message); }
     }
 
-    /// <summary>Engine boot in the page world: locale, keys, focus-mode bridge (ADR-0207/-0210).</summary>
+    /// <summary>Engine boot in the page world: locale, keys, focus-mode bridge.</summary>
     static string BootScript(Prefs prefs, JsonObject first, bool signedIn, JsonNode? place)
     {
         var boot = new JsonObject
@@ -216,12 +216,12 @@ public sealed class EditorHost
             ["api"] = "/api/v1", ["csrf"] = "", ["user"] = null,
             ["urls"] = new JsonObject(), ["prefs"] = prefs.ForWeb,
             ["platform"] = "mac",          // the page still gates English-only commands on "mac"
-            ["shell"] = "windows",         // WebView2 hosts always carry this marker (-293)
+            ["shell"] = "windows",         // WebView2 hosts always carry this marker
             ["mac_doc"] = first.DeepClone(), ["mac_signed_in"] = signedIn,
             ["mac_place"] = place?.DeepClone(), ["mac_session"] = Defaults.String("session.settings"),
             ["site"] = Account.Origin + (L10n.Locale == "en" ? "" : "/" + L10n.Locale),
         };
-        // The page's own key dispatcher reports the chord; the native table owns it (-265)
+        // The page's own key dispatcher reports the chord; the native table owns it
         var keys = new JsonObject();
         // Hint commands and commands with no chord are left out. "mod" becomes "ctrl", so "mod+b"
         // is looked up as "ctrl+b", the key the page's keydown handler builds.
@@ -272,7 +272,7 @@ public sealed class EditorHost
 
     void OnWebMessage(CoreWebView2 sender, CoreWebView2WebMessageReceivedEventArgs e)
     {
-        // ADR-0209: WebUI's store world and app messages share the MessageReceived path
+        // WebUI's store world and app messages share the MessageReceived path
         try
         {
             using var doc = JsonDocument.Parse(e.WebMessageAsJson);
@@ -283,8 +283,8 @@ public sealed class EditorHost
             {
                 var body = msg.GetProperty("m");
                 var result = OnStore(Json.Str(body, "op") ?? "", body);
-                // The store answers with the value itself, not an {ok, v} envelope
-                // (-265); a missed operation is null and negative-cached (-256)
+                // The store answers with the value itself, not an {ok, v} envelope;
+                // a missed operation is null and negative-cached
                 var reply = result == null ? "null" : result is bool b ? (b ? "true" : "false") : result is JsonNode n ? n.ToJsonString() : Json.Text(result);
                 _ = sender.ExecuteScriptAsync($"__awpReply({Json.Int(msg, "id")}, {reply})");
             }
@@ -311,7 +311,7 @@ public sealed class EditorHost
         catch (Exception ex) { Timing.Log("message failed: " + ex.Message); }
     }
 
-    // MARK: ADR-0208 command surface (native -> WebUI). The page's typed commands return their reply as JSON.
+    // Command surface (native -> WebUI). The page's typed commands return their reply as JSON.
 
     /// <summary>Bounded call into page script; the narrow surface exposed here is the only data path to WebUI.</summary>
     public async Task<JsonElement?> Call(string expression, params (string name, object? value)[] args)
@@ -354,9 +354,9 @@ public sealed class EditorHost
 
     /// <summary>Loads a document record into the page.</summary>
     public void Load(JsonObject record) => _ = Call("window.awpMac.load(d)", ("d", record));
-    /// <summary>UIDs of documents the user opened in this instance (first is active). Other documents are offered once on activation (GH-273).</summary>
+    /// <summary>UIDs of documents the user opened in this instance (first is active). Other documents are offered once on activation.</summary>
     public Task SyncDocs(IEnumerable<string> uids) => Call("window.awpMac.syncDocs(u)", ("u", uids.ToArray()));
-    /// <summary>Account mode: the service is the single writer, and the engine runs with no local writer at all (ADR-0215).</summary>
+    /// <summary>Account mode: the service is the single writer, and the engine runs with no local writer at all.</summary>
     public Task SetAccount(bool on) => Call("window.awpMac.setAccount(on)", ("on", on));
     /// <summary>Forces a save and returns the record.</summary>
     public Task<JsonElement?> Flush() => Call("window.awpMac.flush()");
@@ -380,7 +380,7 @@ public sealed class EditorHost
         catch (Exception ex) { Timing.Log("print: " + ex.Message); }
     }
 
-    /// <summary>Captures the composition into a PNG file (ADR-0216).</summary>
+    /// <summary>Captures the composition into a PNG file.</summary>
     public async Task<bool> Snapshot(string file)
     {
         var core = Core;

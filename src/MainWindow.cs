@@ -19,8 +19,7 @@ using WinRT;
 
 namespace AIWritingPal;
 
-/// <summary>The partner app's main window: the 1:1 port of the macOS one, painted from one
-/// model.</summary>
+/// <summary>The app's main window, painted from one model.</summary>
 public sealed partial class MainWindow : Window
 {
     string? _overlayKey;
