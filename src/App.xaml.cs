@@ -42,7 +42,7 @@ public partial class App : Application {
   /// Null until OnLaunched runs; redirects arriving earlier are dropped by the null-conditional
   /// enqueue.
   /// </summary>
-  static Microsoft.UI.Dispatching.DispatcherQueue? _queue;  // the UI thread's queue — wake it to handle redirected (instance) activations
+  static DispatcherQueue? _queue;  // the UI thread's queue — wake it to handle redirected (instance) activations
 
   public App() {  // constructing App installs it as Application.Current
     InitializeComponent();
@@ -64,8 +64,8 @@ public partial class App : Application {
   public static void Redirected(AppActivationArguments e) {
     // Protocol activations yield the callback URI, launches yield their argument string; any other
     // kind yields empty, which still brings the window forward.
-    string url = e.Kind == Microsoft.Windows.AppLifecycle.ExtendedActivationKind.Protocol && e.Data is Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs p ? p.Uri.ToString()
-               : e.Kind == Microsoft.Windows.AppLifecycle.ExtendedActivationKind.Launch && e.Data is Windows.ApplicationModel.Activation.ILaunchActivatedEventArgs l ? l.Arguments : "";
+    string url = e.Kind == ExtendedActivationKind.Protocol && e.Data is Windows.ApplicationModel.Activation.IProtocolActivatedEventArgs p ? p.Uri.ToString()
+               : e.Kind == ExtendedActivationKind.Launch && e.Data is Windows.ApplicationModel.Activation.ILaunchActivatedEventArgs l ? l.Arguments : "";
     // Activated fires off the UI thread, so window and model work is marshalled onto the queue.
     _queue?.TryEnqueue(new DispatcherQueueHandler(() => {
       Account.Callback(url);

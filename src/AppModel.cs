@@ -32,7 +32,7 @@ public sealed partial class AppModel
         CurrentUid = LiveDocs.FirstOrDefault(d => d.Uid == last)?.Uid ?? LiveDocs.FirstOrDefault()?.Uid ?? Store.NewUid();
         LiveTitle = Current?.Title ?? "";
         LiveHint = Current?.FirstSentence ?? "";
-        Route = AIWritingPal.Route.Doc;
+        Route = Route.Doc;
         Here = new();
         SidebarOpen = true;
         DragFrom = new SideGroup.Recent();
@@ -66,7 +66,7 @@ public sealed partial class AppModel
     }
 
     // A reading position saved before a restart comes back only for the same document.
-    public System.Threading.Tasks.Task StartEditor()
+    public Task StartEditor()
     {
         JsonNode? resume = null;
         // The saved position is removed before the uid check, so it is used at most once, even for
@@ -232,8 +232,8 @@ public sealed partial class AppModel
             or "go.templates" or "view.keys" or "go.drafts" or "help.whats_new"
             or "help.feedback" or "go.settings" => true,
         "doc.pin" or "doc.folder" or "doc.trash" or "doc.duplicate" or "doc.archive"
-            => Route == AIWritingPal.Route.Doc && Current != null,
-        _ => Route == AIWritingPal.Route.Doc,
+            => Route == Route.Doc && Current != null,
+        _ => Route == Route.Doc,
     };
 
     // A command repeated within 150 ms (menu accelerator and page key together) runs once.
@@ -298,9 +298,9 @@ public sealed partial class AppModel
                 EditorHost.Open(L10n.Locale == "zh" ? SiteUrl("/changelog") : AIWritingPal.Account.Origin + "/changelog");
                 return;
             case "help.feedback": Feedback(); return;
-            case "go.drafts": Go(AIWritingPal.Route.Drafts); return;
-            case "go.templates": Go(AIWritingPal.Route.Templates); return;
-            case "go.settings": Go(AIWritingPal.Route.Settings); return;
+            case "go.drafts": Go(Route.Drafts); return;
+            case "go.templates": Go(Route.Templates); return;
+            case "go.settings": Go(Route.Settings); return;
             default: Timing.Log("unknown command " + id); return;
         }
     }
@@ -313,7 +313,7 @@ public sealed partial class AppModel
 
     public void Panel(string kind)
     {
-        if (Route != AIWritingPal.Route.Doc) return;
+        if (Route != Route.Doc) return;
         if (Account == null)
         {
             Say(L10n.T(kind == "history" ? "mac.history.account" : "mac.pencil.account"));
@@ -326,14 +326,14 @@ public sealed partial class AppModel
 
     public void Page(string name)
     {
-        if (Route != AIWritingPal.Route.Doc) return;
+        if (Route != Route.Doc) return;
         Editor.Focus();
         _ = Editor.Call("window.awpMac." + name + "()");
     }
 
     public void Format(string block)
     {
-        if (Route != AIWritingPal.Route.Doc) return;
+        if (Route != Route.Doc) return;
         Editor.Focus();
         _ = Editor.Call("window.awpMac.format('" + block + "')");
     }
@@ -354,7 +354,7 @@ public sealed partial class AppModel
 
     public async Task Duplicate()
     {
-        if (Route != AIWritingPal.Route.Doc || Current == null) return;
+        if (Route != Route.Doc || Current == null) return;
         await FlushEditor();
         // Without an object holding "json", nothing is created. An untitled original gives an
         // untitled copy.
@@ -377,7 +377,7 @@ public sealed partial class AppModel
         // Current is null when the open uid has no row yet. That unsaved draft is reused instead
         // of getting a new uid.
         if (Current != null) CurrentUid = Store.NewUid();
-        Route = AIWritingPal.Route.Doc;
+        Route = Route.Doc;
         Stats = new();
         LiveTitle = "";
         LiveHint = "";
@@ -497,7 +497,7 @@ public sealed partial class AppModel
         _ => SyncStatus.Synced,
     };
 
-    private async System.Threading.Tasks.Task Recover(string uid)
+    private async Task Recover(string uid)
     {
         // Flush first so the copy holds what is on screen.
         await FlushEditor();
@@ -586,7 +586,7 @@ public sealed partial class AppModel
         Notify();
     }
 
-    public System.Threading.Tasks.Task FlushEditor() => Editor.Flush();
+    public Task FlushEditor() => Editor.Flush();
 
     // Drafts and folders are loaded together.
     public void ReloadList()
@@ -601,25 +601,25 @@ public sealed partial class AppModel
     public void Go(Route route)
     {
         // Back from Settings returns to the page Settings was opened over.
-        if (route == AIWritingPal.Route.Settings && Route != AIWritingPal.Route.Settings) _routeBeforeSettings = Route;
+        if (route == Route.Settings && Route != Route.Settings) _routeBeforeSettings = Route;
         Route = route;
         ShowPalette = ShowShortcuts = false;
             // The usage refresh is started without waiting for it.
-            if (route == AIWritingPal.Route.Templates) RefreshUsage();
+            if (route == Route.Templates) RefreshUsage();
         Notify();
     }
 
     public void Back()
     {
         Go(_routeBeforeSettings);
-        if (Route == AIWritingPal.Route.Doc) Editor.Focus();
+        if (Route == Route.Doc) Editor.Focus();
     }
 
     public void Open(string uid)
     {
         // Opening the draft already open skips the reload, so the editor keeps its state.
         var alreadyOpen = uid == CurrentUid;
-        if (Route != AIWritingPal.Route.Doc) { Route = AIWritingPal.Route.Doc; Notify(); }
+        if (Route != Route.Doc) { Route = Route.Doc; Notify(); }
         if (!alreadyOpen) { CurrentUid = uid; LoadCurrent(); }
         Editor.Focus();
     }
@@ -637,7 +637,7 @@ public sealed partial class AppModel
     public void NewDraft()
     {
         CurrentUid = Store.NewUid();
-        Route = AIWritingPal.Route.Doc;
+        Route = Route.Doc;
         Stats = new();
         LoadCurrent();
         Editor.Focus();
@@ -887,7 +887,7 @@ public sealed partial class AppModel
 
     // --- Document operations ---
 
-    public async System.Threading.Tasks.Task EmptyTrash()
+    public async Task EmptyTrash()
     {
         if (!await Confirm(L10n.T("mac.trash.confirm"),
                 L10n.T("library.confirm.delete_body"), L10n.T("mac.trash.empty"))) return;
@@ -936,7 +936,7 @@ public sealed partial class AppModel
         if (reached && Account != null)
             _ = Quiet(() => AIWritingPal.Account.Request("DELETE", $"/docs/{uid}?forever=1"));
     }
-    private static async System.Threading.Tasks.Task Quiet(Func<System.Threading.Tasks.Task> work)
+    private static async Task Quiet(Func<Task> work)
     { try { await work(); } catch { } }
 
     // --- Navigation pieces ---
@@ -950,7 +950,7 @@ public sealed partial class AppModel
     // --- Observable state ---
 
     private readonly DispatcherQueue _queue;
-    private Microsoft.UI.Dispatching.DispatcherQueueTimer? _noticeTimer, _syncTimer, _prefsTimer;
+    private DispatcherQueueTimer? _noticeTimer, _syncTimer, _prefsTimer;
     private bool _syncing;
     private bool _notifyQueued;
     private bool _applyingAccountPrefs;
@@ -993,7 +993,7 @@ public sealed partial class AppModel
     {
         if (!InFocus)
         {
-            Route = AIWritingPal.Route.Doc;
+            Route = Route.Doc;
             SetTyping(false);
             // The sidebar state is restored by LeaveFocus.
             _sidebarBeforeFocus = SidebarOpen;
@@ -1025,7 +1025,7 @@ public sealed partial class AppModel
 
     public async Task Export(string format)
     {
-        if (Route != AIWritingPal.Route.Doc
+        if (Route != Route.Doc
             || await Editor.ExportAs(format) is not { ValueKind: JsonValueKind.Object } r) return;
         // Text is preferred over base64. With neither, nothing is saved.
         var bytes = Json.Str(r, "text") is { } text ? Encoding.UTF8.GetBytes(text) : Json.Base64(r, "base64");
@@ -1046,7 +1046,7 @@ public sealed partial class AppModel
     }
     public async Task CopyFormatted(string format)
     {
-        if (Route == AIWritingPal.Route.Doc && await Editor.ExportAs(format) is { } r
+        if (Route == Route.Doc && await Editor.ExportAs(format) is { } r
             && Json.Str(r, "html") is { } html)
         {
             var package = new DataPackage(); // both types: a paste target picks its own
@@ -1156,7 +1156,7 @@ public sealed partial class AppModel
     }
 
     // Let go of the account and reopen this device's own database.
-    private async System.Threading.Tasks.Task FinishSignOut()
+    private async Task FinishSignOut()
     {
         AIWritingPal.Account.Clear();
         StopSyncing();
@@ -1390,8 +1390,8 @@ public sealed partial class AppModel
     /// <summary>
     /// Closing returns keyboard focus to the editor when a document is shown.
     /// </summary>
-    public void ClosePalette() { if (ShowPalette) { ShowPalette = false; Notify(); if (Route == AIWritingPal.Route.Doc) Editor.Focus(); } }
-    public void CloseShortcuts() { if (ShowShortcuts) { ShowShortcuts = false; Notify(); if (Route == AIWritingPal.Route.Doc) Editor.Focus(); } }
+    public void ClosePalette() { if (ShowPalette) { ShowPalette = false; Notify(); if (Route == Route.Doc) Editor.Focus(); } }
+    public void CloseShortcuts() { if (ShowShortcuts) { ShowShortcuts = false; Notify(); if (Route == Route.Doc) Editor.Focus(); } }
 
     public void SetPrefs(Prefs next)
     {
@@ -1434,7 +1434,7 @@ public sealed partial class AppModel
                 L10n.T("mac.lang.reopen"))) return;
         // The position is saved only from the document page. StartEditor restores it after the
         // restart, for the same uid only.
-        if (Route == AIWritingPal.Route.Doc && await Editor.Call("window.awpMac.place()") is { ValueKind: JsonValueKind.Object } at)
+        if (Route == Route.Doc && await Editor.Call("window.awpMac.place()") is { ValueKind: JsonValueKind.Object } at)
             Defaults.SetNode("resume", JsonNode.Parse(at.GetRawText()));
         await FlushEditor();
         L10n.Set(code);
@@ -1447,7 +1447,7 @@ public sealed partial class AppModel
         Timing.Mark("quit");
         // After 1000 ms, quitting goes on even if the flush has not finished. Errors from the
         // flush are ignored.
-        try { await System.Threading.Tasks.Task.WhenAny(FlushEditor(), System.Threading.Tasks.Task.Delay(1000)); } catch { }
+        try { await Task.WhenAny(FlushEditor(), Task.Delay(1000)); } catch { }
         Timing.Mark("quit.done");
     }
 }

@@ -174,13 +174,13 @@ public sealed partial class MainWindow : Window
         Timing.Mark("app.hidden");
     }
 
-    async System.Threading.Tasks.Task CheckForUpdatesLater()
+    async Task CheckForUpdatesLater()
     {
         // Automatic checks are skipped for scripted debug runs and when updates are unavailable or
         // manual. The 5 s delay keeps the network check out of the startup path.
         if (DebugScript.Asked || !Updater.Available || !Updater.Automatic) return;
         // The delay is not cancelled, so the check can still run after the window is hidden.
-        await System.Threading.Tasks.Task.Delay(5000);
+        await Task.Delay(5000);
         var version = await Updater.Check();
         // A null result means no newer version. The automatic path stays silent then, unlike
         // CheckForUpdatesNow.
@@ -188,7 +188,7 @@ public sealed partial class MainWindow : Window
             _model.Say(L10n.T("win.update.ready", "version", version));
     }
 
-    async System.Threading.Tasks.Task CheckForUpdatesNow()
+    async Task CheckForUpdatesNow()
     {
         _model.Say(L10n.T("win.update.checking"));
         var version = await Updater.Check();

@@ -86,7 +86,7 @@ public sealed partial class MainWindow
             {
                 var empty = Ui.Text(L10n.T("app.folder.empty"), 12.5, true, false);
                 var slot = new Border { Child = empty, Padding = new Thickness(40, 6, 8, 8),
-                    Background = new Microsoft.UI.Xaml.Media.SolidColorBrush(Colors.Transparent) };
+                    Background = new SolidColorBrush(Colors.Transparent) };
                 AcceptDraftDrop(slot, (uid, _) => _model.MoveToFolder(uid, folder.Uid));
                 SideList.Children.Add(slot);
             }

@@ -23,47 +23,47 @@ namespace AIWritingPal;
 public sealed partial class MainWindow : Window
 {
     string? _overlayKey;
-    Microsoft.UI.Xaml.Controls.TextBox? _paletteBox;
-    Microsoft.UI.Xaml.Controls.StackPanel? _paletteList;
+    TextBox? _paletteBox;
+    StackPanel? _paletteList;
     int _paletteIndex;
     List<Action>? _paletteRuns;
     string? _draftsQuery;
     List<JsonElement>? _devices;
     bool _devicesAsked;
-    Microsoft.UI.Xaml.Controls.StackPanel? _draftsList;
-    Microsoft.UI.Xaml.Controls.Button? _emptyTrash;
+    StackPanel? _draftsList;
+    Button? _emptyTrash;
     const string DraftFormat = "AIWritingPal.Draft";
     const string FolderFormat = "AIWritingPal.Folder";
-    Microsoft.UI.Xaml.Controls.Border? _pinDrop;
+    Border? _pinDrop;
 
     readonly AppModel _model;
 
     // The frosted native window.
     readonly bool _mica;
 
-    Microsoft.UI.Xaml.Controls.Button? _titleButton, _backButton, _pencilButton, _displayButton,
+    Button? _titleButton, _backButton, _pencilButton, _displayButton,
         _shareButton, _moreButton, _accountButton;
 
-    Microsoft.UI.Xaml.Controls.TextBlock? _title, _subtitle, _pageTitle;
+    TextBlock? _title, _subtitle, _pageTitle;
     string? _sideKey, _footerKey, _pageKey, _pageFolders, _regionKey, _themeKey;              // signatures — paint only on a change
 
-    (Microsoft.UI.Xaml.Controls.TextBlock Title, Microsoft.UI.Xaml.Controls.Button Row)? _liveRow;
+    (TextBlock Title, Button Row)? _liveRow;
     bool _closing;    // a deliberate close (Close, Ctrl+W at a page): actually close
     bool _fullScreen;
-    Microsoft.UI.Xaml.Controls.Border? _archivedBar;
+    Border? _archivedBar;
 
     // The tray.
     readonly Tray _tray;
     bool _startedHidden;
 
-    Microsoft.UI.Xaml.Controls.Button? _appMenuButton;
-    Microsoft.UI.Xaml.Controls.FontIcon? _titleChevron;
-    Microsoft.UI.Xaml.Controls.Image? _snapshot;
+    Button? _appMenuButton;
+    FontIcon? _titleChevron;
+    Image? _snapshot;
     bool _quit;
 
     // ——— account & feedback ———
 
-    Microsoft.UI.Xaml.Controls.Button FeedbackButton()
+    Button FeedbackButton()
     {
         var b = Ui.Subtle(Ui.Icon("\uE8BD", 15), L10n.T("app.feedback.button"), () => _model.Feedback());
         b.Width = 34;
@@ -106,7 +106,7 @@ public sealed partial class MainWindow : Window
         {
             Content = L10n.T("app.feedback.send"),
             IsEnabled = !string.IsNullOrWhiteSpace(_feedbackDraft),
-            Style = (Style)Microsoft.UI.Xaml.Application.Current.Resources["AccentButtonStyle"],
+            Style = (Style)Application.Current.Resources["AccentButtonStyle"],
         };
         Grid.SetColumn(send, 1);
         var foot = new Grid() { ColumnSpacing = 12 };
@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
             }
         };
         // Ctrl+Enter sends.
-        var ctrlEnter = new Microsoft.UI.Xaml.Input.KeyboardAccelerator
+        var ctrlEnter = new KeyboardAccelerator
             { Key = VirtualKey.Enter, Modifiers = VirtualKeyModifiers.Control };
         // Invoking through the automation peer runs the same Click handler as a mouse click. The
         // key press is marked handled even while sending is disabled, so Ctrl+Enter never inserts
@@ -258,9 +258,9 @@ public sealed partial class MainWindow : Window
 
     // ——— share ———
 
-    Microsoft.UI.Xaml.Controls.MenuFlyout ShareMenu()
+    MenuFlyout ShareMenu()
     {
-        var menu = new Microsoft.UI.Xaml.Controls.MenuFlyout
+        var menu = new MenuFlyout
         {
             Items =
             {
