@@ -56,7 +56,7 @@ public partial class App : Application {
     Window.Start(LoginItem.LaunchedAtLogin);
     Account.Callback(Environment.CommandLine);  // first instance with a protocol callback argument — from a registered-protocol handler
     // Only a first launch reaches here; later launches with the flag arrive through Redirected.
-    if (Environment.GetCommandLineArgs().Contains("--new")) AppModel.Shared.NewDraftWhenReady();
+    if (Environment.GetCommandLineArgs().Contains(JumpList.NewDraft)) AppModel.Shared.NewDraftWhenReady();
     JumpList.Update();  // pinned-Tasks from the last success + Open App
   }
 
@@ -70,7 +70,7 @@ public partial class App : Application {
     _queue?.TryEnqueue(new DispatcherQueueHandler(() => {
       Account.Callback(url);
       Window?.BringToFront();
-      if (url.Contains("--new")) AppModel.Shared.NewDraftWhenReady();
+      if (url.Contains(JumpList.NewDraft)) AppModel.Shared.NewDraftWhenReady();
     }));
   }
 }

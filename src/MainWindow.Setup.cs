@@ -11,7 +11,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.Windows.AppLifecycle;
 using Microsoft.Web.WebView2.Core;
-using VK = global::Windows.System.VirtualKey;
 
 namespace AIWritingPal;
 
