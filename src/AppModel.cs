@@ -530,9 +530,9 @@ public sealed partial class AppModel
                 // must not recreate its row.
                 if (Store.RowFor(uid) == null && title.Length == 0
                     && string.IsNullOrWhiteSpace(plain)) return false;
-                    // Saves for other uids, such as drafts written during sync, keep their place
-                    // in the list.
-                    var causedByLocalEdit = uid == CurrentUid;
+                // Saves for other uids, such as drafts written during sync, keep their place
+                // in the list.
+                var causedByLocalEdit = uid == CurrentUid;
                 var saved = Store.SaveState(uid, state,
                     Json.Int(b, "y_seq"), Json.Int(b, "snap_seq"), title, plain,
                     Json.Int(b, "words"), Json.Str(b, "lang"),
@@ -604,8 +604,8 @@ public sealed partial class AppModel
         if (route == Route.Settings && Route != Route.Settings) _routeBeforeSettings = Route;
         Route = route;
         ShowPalette = ShowShortcuts = false;
-            // The usage refresh is started without waiting for it.
-            if (route == Route.Templates) RefreshUsage();
+        // The usage refresh is started without waiting for it.
+        if (route == Route.Templates) RefreshUsage();
         Notify();
     }
 
